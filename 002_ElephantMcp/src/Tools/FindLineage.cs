@@ -168,7 +168,7 @@ public static class FindLineage
             // strings, and the skip avoids the per-property JsonElement
             // allocation cost on the sidecars it walks.
             foreach (var rec in SidecarReader.ReadObjects(p, includeUserStrings: false,
-                                                          includeV6Metrics: false))
+                                                          includeMetrics: false))
             {
                 // Last-wins overwrite: an object's type, layer, name and parent_ids all come from
                 // its most recent save.

@@ -207,7 +207,7 @@ public static class FindLineageGlobal
         sb.Append(",\"unique_objects\":").Append(m.UniqueObjects.ToString(CultureInfo.InvariantCulture));
         sb.Append(",\"tree\":");
         FindLineage.EmitNode(sb, stableId, m.AllObjects, visited, depth: 0,
-            maxDepth: maxDepth, depthReached: ref depthReached[0],
+            maxDepth: maxDepth, deepest: ref depthReached[0],
             crossModelRegistry: crossModelRegistry);
         sb.Append(",\"depth_reached\":").Append(depthReached[0].ToString(CultureInfo.InvariantCulture));
         sb.Append('}');

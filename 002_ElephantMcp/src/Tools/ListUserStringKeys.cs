@@ -259,7 +259,7 @@ public static class ListUserStringKeys
                 foreach (string file in files)
                 {
                     scannedSaves++;
-                    foreach (SidecarReader.ObjectRecord obj in SidecarReader.ReadObjects(file, metadata: true))
+                    foreach (SidecarReader.ObjectRecord obj in SidecarReader.ReadObjects(file, includeUserStrings: true))
                     {
                         if (obj.UserStrings == null) continue;
                         foreach (KeyValuePair<string, string> kvp in obj.UserStrings)

@@ -235,7 +235,7 @@ public static class SearchUserStrings
 
                     string ts = Path.GetFileNameWithoutExtension(sidecarPath);
                     foreach (var obj in SidecarReader.ReadObjects(
-                        sidecarPath, includeFullUserStrings: true, includeBbox: false))
+                        sidecarPath, includeUserStrings: true))
                     {
                         if (obj.UserStrings is null) continue;
                         // key! is safe here because the check above rejects a null or empty key.

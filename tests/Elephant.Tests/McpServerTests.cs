@@ -1,0 +1,79 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Elephant.Mcp;
+using Xunit;
+
+namespace Elephant.Tests;
+
+// M1 and M2: the MCP server's command line and protocol.
+public class McpServerTests
+{
+    // Starts the built Elephant.Mcp program the way a client does and returns its exit code and output.
+    internal static (int Code, string Out, string Err) RunMcp(string args, string stdin = "")
+    {
+        string dll = typeof(McpServer).Assembly.Location;
+        var psi = new ProcessStartInfo("dotnet", "exec \"" + dll + "\" " + args)
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using var p = Process.Start(psi)!;
+        p.StandardInput.Write(stdin);
+        p.StandardInput.Close();
+        var err = p.StandardError.ReadToEndAsync();
+        string output = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(30000));
+        return (p.ExitCode, output, err.Result);
+    }
+
+    [Fact]
+    public void CommandLine_HelpVersionAndRootChecks()
+    {
+        var help = RunMcp("--help");
+        Assert.Equal(0, help.Code);
+        Assert.Contains("usage: Elephant.Mcp --root <dir>", help.Out);
+
+        var version = RunMcp("--version");
+        Assert.Equal(0, version.Code);
+        Assert.StartsWith("Elephant.Mcp ", version.Out);
+
+        var noRoot = RunMcp("");
+        Assert.Equal(1, noRoot.Code);
+        Assert.Contains("--root <dir> is required", noRoot.Err);
+
+        var missing = RunMcp("--root \"" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "\"");
+        Assert.Equal(1, missing.Code);
+        Assert.Contains("root does not exist", missing.Err);
+    }
+
+    [Fact]
+    public void Protocol_AnswersEachKindOfMessage()
+    {
+        var server = new McpServer(Path.GetTempPath());
+
+        using (var init = JsonDocument.Parse(server.Handle("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{}}")))
+        {
+            Assert.Equal(1, init.RootElement.GetProperty("id").GetInt32());
+            Assert.Equal("elephant", init.RootElement.GetProperty("result").GetProperty("serverInfo").GetProperty("name").GetString());
+        }
+        Assert.Equal("{\"jsonrpc\":\"2.0\",\"id\":\"p\",\"result\":{}}", server.Handle("{\"jsonrpc\":\"2.0\",\"id\":\"p\",\"method\":\"ping\"}"));
+
+        using (var list = JsonDocument.Parse(server.Handle("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}")))
+        {
+            var names = list.RootElement.GetProperty("result").GetProperty("tools").EnumerateArray()
+                .Select(t => t.GetProperty("name").GetString()).ToArray();
+            Assert.Equal(new[] { "list_models", "list_versions", "get_snapshot", "diff", "recent_changes", "find_lineage",
+                "find_lineage_global", "search_user_strings", "list_user_string_keys", "layer_summary" }, names);
+        }
+
+        Assert.Null(server.Handle("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}"));
+        Assert.Null(server.Handle("{\"jsonrpc\":\"2.0\",\"method\":\"some/notification\"}"));
+        Assert.Contains("\"code\":-32601", server.Handle("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"nope\"}"));
+        Assert.Equal("{\"jsonrpc\":\"2.0\",\"id\":null,\"error\":{\"code\":-32700,\"message\":\"parse error\"}}", server.Handle("not json"));
+
+        string unknownTool = server.Handle("{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"tools/call\",\"params\":{\"name\":\"nope\"}}");
+        Assert.Contains("\"isError\":true", unknownTool);
+        Assert.Contains("unknown tool: nope", unknownTool);
+    }
+}

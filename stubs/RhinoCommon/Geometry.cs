@@ -313,15 +313,8 @@ namespace Rhino.Geometry
         // Sums the polygons' areas, each fanned into triangles signed along the polygon's normal.
         static AreaMassProperties From(GeometryBase g)
         {
-            double area = 0;
-            var moment = new Vector3d();
-            foreach (var (a, b, c, normal) in Polygon.Triangles(g))
-            {
-                double t = Vector3d.Dot(Vector3d.Cross(b - a, c - a), normal) / 2;
-                area += t;
-                moment += (a.FromOrigin + b.FromOrigin + c.FromOrigin) * (t / 3);
-            }
-            return new AreaMassProperties(area, (moment * (1 / area)).AsPoint);
+            var (area, centroid) = Polygon.Sum(g, (a, b, c, normal) => Vector3d.Dot(Vector3d.Cross(b - a, c - a), normal) / 2, 3);
+            return new AreaMassProperties(area, centroid);
         }
     }
 
@@ -345,15 +338,8 @@ namespace Rhino.Geometry
         // Divergence theorem: the tetrahedra from the origin to each face triangle.
         static VolumeMassProperties From(GeometryBase g)
         {
-            double volume = 0;
-            var moment = new Vector3d();
-            foreach (var (a, b, c, _) in Polygon.Triangles(g))
-            {
-                double t = Vector3d.Dot(a.FromOrigin, Vector3d.Cross(b.FromOrigin, c.FromOrigin)) / 6;
-                volume += t;
-                moment += (a.FromOrigin + b.FromOrigin + c.FromOrigin) * (t / 4);
-            }
-            return new VolumeMassProperties(Math.Abs(volume), (moment * (1 / volume)).AsPoint);
+            var (volume, centroid) = Polygon.Sum(g, (a, b, c, _) => Vector3d.Dot(a.FromOrigin, Vector3d.Cross(b.FromOrigin, c.FromOrigin)) / 6, 4);
+            return new VolumeMassProperties(Math.Abs(volume), centroid);
         }
     }
 
@@ -385,6 +371,21 @@ namespace Rhino.Geometry
                 if (n.Length < 1e-12) continue;
                 for (int i = 1; i + 1 < p.Length; i++) yield return (p[0], p[i], p[i + 1], n.Unit);
             }
+        }
+
+        // Sums a measure over the triangles, and its centroid: each triangle's share sits at the
+        // mean of its corners and the origin (divisor 4) or of its corners alone (divisor 3).
+        internal static (double Total, Point3d Centroid) Sum(GeometryBase g, Func<Point3d, Point3d, Point3d, Vector3d, double> measure, double divisor)
+        {
+            double total = 0;
+            var moment = new Vector3d();
+            foreach (var (a, b, c, normal) in Triangles(g))
+            {
+                double t = measure(a, b, c, normal);
+                total += t;
+                moment += (a.FromOrigin + b.FromOrigin + c.FromOrigin) * (t / divisor);
+            }
+            return (total, (moment * (1 / total)).AsPoint);
         }
 
         // How many faces use each undirected edge.

@@ -78,6 +78,24 @@ internal static class Host
         catch (IOException) { return false; }
     }
 
+    // Starts a built program of the solution the way a user does and returns its exit code and output.
+    public static (int Code, string Out, string Err) Run(string dll, string args, string stdin = "")
+    {
+        var psi = new ProcessStartInfo("dotnet", "exec \"" + dll + "\" " + args)
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using var p = Process.Start(psi)!;
+        p.StandardInput.Write(stdin);
+        p.StandardInput.Close();
+        var err = p.StandardError.ReadToEndAsync();
+        string output = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(60000));
+        return (p.ExitCode, output, err.Result);
+    }
+
     public static JsonElement Json(string path) => JsonDocument.Parse(File.ReadAllText(path)).RootElement;
 
     public static Brep Box(double x, double y, double z) =>

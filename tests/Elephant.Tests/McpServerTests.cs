@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Elephant.Mcp;
 using Xunit;
@@ -8,24 +7,8 @@ namespace Elephant.Tests;
 // M1 and M2: the MCP server's command line and protocol.
 public class McpServerTests
 {
-    // Starts the built Elephant.Mcp program the way a client does and returns its exit code and output.
-    internal static (int Code, string Out, string Err) RunMcp(string args, string stdin = "")
-    {
-        string dll = typeof(McpServer).Assembly.Location;
-        var psi = new ProcessStartInfo("dotnet", "exec \"" + dll + "\" " + args)
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        using var p = Process.Start(psi)!;
-        p.StandardInput.Write(stdin);
-        p.StandardInput.Close();
-        var err = p.StandardError.ReadToEndAsync();
-        string output = p.StandardOutput.ReadToEnd();
-        Assert.True(p.WaitForExit(30000));
-        return (p.ExitCode, output, err.Result);
-    }
+    internal static (int Code, string Out, string Err) RunMcp(string args, string stdin = "") =>
+        Host.Run(typeof(McpServer).Assembly.Location, args, stdin);
 
     [Fact]
     public void CommandLine_HelpVersionAndRootChecks()

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using Rhino;
+using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.PlugIns;
 using Xunit;
@@ -97,6 +98,10 @@ internal static class Host
     }
 
     public static JsonElement Json(string path) => JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+
+    public static string Id(RhinoObject o) => o.Attributes.GetUserString(StableId.UserStringKey);
+
+    public static JsonElement LastChanges(string model) => Json(Sidecars(model)[^1]).GetProperty("last_changes");
 
     public static Brep Box(double x, double y, double z) =>
         Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(x, y, z)));

@@ -38,13 +38,16 @@ internal static class Host
         return RhinoDoc.Create();
     }
 
-    public static string NewFolder()
+    // Every folder of this run, removed when the run ends.
+    static readonly Lazy<string> RunFolder = new(() =>
     {
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "elephant-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(dir, true);
         return dir;
-    }
+    });
+
+    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(RunFolder.Value, Guid.NewGuid().ToString("N"))).FullName;
 
     public static string[] Sidecars(string model) =>
         Directory.Exists(SidecarWriter.GetArchiveDir(model))

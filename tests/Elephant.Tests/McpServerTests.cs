@@ -59,4 +59,27 @@ public class McpServerTests
         Assert.Contains("\"isError\":true", unknownTool);
         Assert.Contains("unknown tool: nope", unknownTool);
     }
+
+    // The example's session on a folder, then the server started on that folder as a program.
+    [Fact]
+    public void EndToEnd_ServerListsTheExampleSessionsTwoSaves()
+    {
+        string dir = Host.NewFolder();
+        string plugIn = Path.Combine(AppContext.BaseDirectory, "Elephant.dll");
+        var session = Host.Run(Path.Combine(AppContext.BaseDirectory, "Example.dll"), $"\"{plugIn}\" \"{Path.Combine(dir, "model.3dm")}\"");
+        Assert.Contains("Elephant: +2 -2 ~1", session.Out);
+
+        var server = RunMcp($"--root \"{dir}\"",
+            "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"list_models\"}}\n" +
+            "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/call\",\"params\":{\"name\":\"list_versions\",\"arguments\":{\"elephant_path\":\".elephant\",\"model\":\"model.3dm\"}}}\n");
+
+        var replies = server.Out.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(line => JsonDocument.Parse(JsonDocument.Parse(line).RootElement.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!).RootElement)
+            .ToArray();
+        var model = Assert.Single(replies[0].GetProperty("models").EnumerateArray());
+        Assert.Equal(("model.3dm", 2), (model.GetProperty("model").GetString(), model.GetProperty("sidecar_count").GetInt32()));
+        var versions = replies[1].GetProperty("versions");
+        Assert.Equal(2, versions.GetArrayLength());
+        Assert.Equal(versions[0].GetProperty("snapshot_time_utc").GetString(), versions[1].GetProperty("previous_time_utc").GetString());
+    }
 }

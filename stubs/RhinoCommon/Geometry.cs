@@ -292,16 +292,10 @@ namespace Rhino.Geometry
         }
     }
 
-    public sealed class AreaMassProperties : IDisposable
+    public sealed class AreaMassProperties(double area, Point3d centroid) : IDisposable
     {
-        AreaMassProperties(double area, Point3d centroid)
-        {
-            Area = area;
-            Centroid = centroid;
-        }
-
-        public double Area { get; }
-        public Point3d Centroid { get; }
+        public double Area { get; } = area;
+        public Point3d Centroid { get; } = centroid;
         public void Dispose() { }
 
         // A curve has an area only when it is closed and planar: the area it encloses.
@@ -318,16 +312,10 @@ namespace Rhino.Geometry
         }
     }
 
-    public sealed class VolumeMassProperties : IDisposable
+    public sealed class VolumeMassProperties(double volume, Point3d centroid) : IDisposable
     {
-        VolumeMassProperties(double volume, Point3d centroid)
-        {
-            Volume = volume;
-            Centroid = centroid;
-        }
-
-        public double Volume { get; }
-        public Point3d Centroid { get; }
+        public double Volume { get; } = volume;
+        public Point3d Centroid { get; } = centroid;
         public void Dispose() { }
 
         // Only a closed brep or mesh has a volume.

@@ -55,10 +55,10 @@ public class ArchiveTests
         string model = Path.Combine(repo, "model.3dm");
 
         Host.Save(doc, model);
-        Host.WaitFor(() => Git(repo, "log --oneline").Split('\n').Length == 1);
+        Host.WaitFor(() => Git(repo, "rev-list --count --all") == "1");
         doc.AddObject(Host.Box(2, 2, 2));
         Host.Save(doc, model);
-        Host.WaitFor(() => Git(repo, "log --oneline").Split('\n').Length == 2);
+        Host.WaitFor(() => Git(repo, "rev-list --count --all") == "2");
 
         string time = Host.Json(Host.Sidecars(model)[1]).GetProperty("snapshot_time_utc").GetString()!;
         Assert.Equal($"elephant: model.3dm {time} +1 -0 ~0", Git(repo, "log -1 --format=%s"));

@@ -16,12 +16,14 @@ namespace Elephant.Tests;
 // test a folder outside the temp folder, saves and waits for the plug-in's background work.
 internal static class Host
 {
-    static readonly StringBuilder Console = new();
+    static readonly StringBuilder Printed = new();
+    // Its writes lock the writer itself, so reads lock it too.
+    static readonly TextWriter PrintedWriter = TextWriter.Synchronized(new StringWriter(Printed));
     static string _lastSaveSecond = "";
 
     static readonly Lazy<bool> Loaded = new(() =>
     {
-        System.Console.SetOut(TextWriter.Synchronized(new StringWriter(Console)));
+        Console.SetOut(PrintedWriter);
         PlugIn.Load(typeof(ElephantPlugin).Assembly.Location);
         return true;
     });
@@ -29,7 +31,7 @@ internal static class Host
     // What the plug-in has printed so far.
     public static string Log
     {
-        get { lock (Console) return Console.ToString(); }
+        get { lock (PrintedWriter) return Printed.ToString(); }
     }
 
     public static RhinoDoc NewDoc()

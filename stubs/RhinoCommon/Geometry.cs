@@ -281,12 +281,13 @@ namespace Rhino.Geometry
 
         public Brep ToBrep()
         {
-            List<Point3d> ring = IsSolid ? Pts.Take(Pts.Count - 1).ToList() : Pts;
+            bool closed = IsSolid;
+            List<Point3d> ring = closed ? Pts.Take(Pts.Count - 1).ToList() : Pts;
             int n = ring.Count;
             Vector3d up = Polygon.Normal(ring).Unit * Values[0];
             var faces = new List<int[]>();
-            if (IsSolid) faces.AddRange([Enumerable.Range(0, n).Reverse().ToArray(), Enumerable.Range(n, n).ToArray()]);
-            for (int i = 0; i < (IsSolid ? n : n - 1); i++)
+            if (closed) faces.AddRange([Enumerable.Range(0, n).Reverse().ToArray(), Enumerable.Range(n, n).ToArray()]);
+            for (int i = 0; i < (closed ? n : n - 1); i++)
                 faces.Add([i, (i + 1) % n, n + (i + 1) % n, n + i]);
             return new Brep(ring.Concat(ring.Select(p => p + up)), faces);
         }

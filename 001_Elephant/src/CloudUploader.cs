@@ -290,8 +290,8 @@ namespace Elephant
                     if (string.IsNullOrWhiteSpace(line)) continue;
                     string p = ExtractJsonField(line, "path");
                     string t = ExtractJsonField(line, "enqueued_at");
-                    // Lines without a path are dropped. Values are cut at the first quote, so a
-                    // path holding an escaped quote is shortened.
+                    // Lines without a path are dropped. Values are unescaped, so a path reads back
+                    // as it was queued.
                     if (!string.IsNullOrEmpty(p)) entries.Add(new QueueEntry { Path = p, EnqueuedAt = t });
                 }
             }
@@ -325,8 +325,8 @@ namespace Elephant
             int start = line.IndexOf(marker);
             if (start < 0) return null;
             start += marker.Length;
-            int end = line.IndexOf('"', start);
-            return end < 0 ? null : line.Substring(start, end - start);
+            int end = SidecarWriter.FindClosingQuote(line, start);
+            return end < 0 ? null : SidecarWriter.UnescapeJsonString(line.Substring(start, end - start));
         }
 
         private static string Truncate(string s, int max)

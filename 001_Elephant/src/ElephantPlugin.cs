@@ -503,8 +503,9 @@ namespace Elephant
                 };
                 using (Process proc = Process.Start(psi))
                 {
-                    // Standard output is read to the end before waiting, so a child that fills the
-                    // pipe cannot block while this thread waits on it.
+                    // Standard error is drained alongside and standard output is read to the end
+                    // before waiting, so a child that fills either pipe cannot block.
+                    proc.StandardError.ReadToEndAsync();
                     string output = proc.StandardOutput.ReadToEnd();
                     // The wait is capped at 5 seconds. ReadToEnd has already returned by then, so
                     // this only bounds the exit itself.

@@ -21,7 +21,7 @@ namespace Elephant
         /// accumulated area/volume/centroid computation time exceeds this budget for
         /// a given snapshot, the remaining objects have those metrics set to null and
         /// encoded under skipped_metrics instead of aborting the save.</summary>
-        public static readonly TimeSpan DefaultBudget = TimeSpan.MaxValue;
+        public static readonly TimeSpan DefaultBudget = TimeSpan.FromSeconds(5);
 
         /// <summary>
         /// Compute the metric bundle for a geometry object. Null geometry returns

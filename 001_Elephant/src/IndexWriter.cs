@@ -323,6 +323,7 @@ namespace Elephant
         /// Read the prior index's stable_ids_ever_seen list for cumulative merge on Build.
         /// Returns null if no prior index exists (fresh archive start); returns empty
         /// list if the index exists but the field is absent or malformed (v1 index).
+        /// An index that exists but can't be read throws, so the caller skips this update.
         /// Used by SnapshotEmitter to supply priorStableIds to Build.
         /// </summary>
         public static List<string>? ReadPriorStableIds(string archiveDir)
@@ -338,7 +339,7 @@ namespace Elephant
             }
             catch
             {
-                return new List<string>(); // unreadable index → graceful empty
+                throw; // unreadable index: writing without its ids would lose them
             }
         }
 

@@ -271,6 +271,8 @@ namespace Elephant
             double? bgVolume = null;
             string bgError = null;
             double bgElapsedMs = 0;
+            // The task works on its own reference, which it keeps past a timeout.
+            Brep spike = _spikeCandidate;
             var task = System.Threading.Tasks.Task.Run(() =>
             {
                 var sw = Stopwatch.StartNew();
@@ -278,7 +280,7 @@ namespace Elephant
                 {
                     // Only the volume is requested; the first, second and product moments are all
                     // turned off.
-                    using (var vmp = VolumeMassProperties.Compute(_spikeCandidate, true, false, false, false))
+                    using (var vmp = VolumeMassProperties.Compute(spike, true, false, false, false))
                     {
                         sw.Stop();
                         bgElapsedMs = sw.Elapsed.TotalMilliseconds;
@@ -300,6 +302,9 @@ namespace Elephant
             if (!completed)
             {
                 RhinoApp.WriteLine("  result: TIMEOUT (>5s, task did not complete)");
+                // The brep is still in use, so the task disposes it when it ends, not EndAndDump.
+                _spikeCandidate = null;
+                task.ContinueWith(_ => { try { spike.Dispose(); } catch { } });
                 return;
             }
             if (bgError != null)

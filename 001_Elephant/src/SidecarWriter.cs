@@ -647,12 +647,12 @@ namespace Elephant
       {
         // A missing index is written as -1 when a source is present. On read this comes back as
         // -1, not null.
-        sb.Append($"{indent}  \"material_index\": {r.MaterialIndex ?? -1},\n");
+        sb.Append(FormattableString.Invariant($"{indent}  \"material_index\": {r.MaterialIndex ?? -1},\n"));
         sb.Append(indent + "  \"material_source\": " + JsonString(r.MaterialSource) + ",\n");
       }
       if (!string.IsNullOrEmpty(r.LinetypeSource))
       {
-        sb.Append($"{indent}  \"linetype_index\": {r.LinetypeIndex ?? -1},\n");
+        sb.Append(FormattableString.Invariant($"{indent}  \"linetype_index\": {r.LinetypeIndex ?? -1},\n"));
         sb.Append(indent + "  \"linetype_source\": " + JsonString(r.LinetypeSource) + ",\n");
       }
       if (!string.IsNullOrEmpty(r.PlotWeightSource))
@@ -821,8 +821,8 @@ namespace Elephant
     {
       // Pull scalar header fields.
       var s = new SnapshotData();
-      // Each header value comes from the first matching key anywhere in the text. The header is
-      // written before objects[], so header keys are found first.
+      // Each header value comes from the first matching key of the outermost object, so a user
+      // string or doc user-text entry of the same name is never read as a header field.
       s.ElephantVersion = ExtractStringValue(json, "elephant_version");
       s.SnapshotTimeUtc = ExtractStringValue(json, "snapshot_time_utc");
       s.RhinoDocPath = ExtractStringValue(json, "rhino_doc_path");
@@ -1325,7 +1325,7 @@ namespace Elephant
     }
 
     /// <summary>
-    /// Reads a flat string-to-string object. Keys are taken as-is and values are unescaped. A
+    /// Reads a flat string-to-string object. Keys and values are unescaped. A
     /// repeated key keeps its last value, and an empty map returns null.
     /// </summary>
     private static System.Collections.Generic.Dictionary<string, string> ParseUserStrings(string raw)
@@ -1343,7 +1343,7 @@ namespace Elephant
           if (kOpen < 0) break;
           int kClose = FindClosingQuote(raw, kOpen + 1);
           if (kClose < 0) break;
-          string key = raw.Substring(kOpen + 1, kClose - kOpen - 1);
+          string key = UnescapeJsonString(raw.Substring(kOpen + 1, kClose - kOpen - 1));
 
           // The value must be a quoted string. A non-string value makes this pick up the next
           // key's quote and pair things wrongly.
@@ -1365,7 +1365,7 @@ namespace Elephant
     /// Returns the index of the next quote that is not escaped, or -1. A backslash skips the
     /// following character.
     /// </summary>
-    private static int FindClosingQuote(string s, int from)
+    internal static int FindClosingQuote(string s, int from)
     {
       // Walk forward, skipping escaped quotes.
       for (int i = from; i < s.Length; i++)
@@ -1376,7 +1376,7 @@ namespace Elephant
       return -1;
     }
 
-    private static string UnescapeJsonString(string s)
+    internal static string UnescapeJsonString(string s)
     {
       if (s == null) return null;
       // Strings with no backslash are returned unchanged, with no allocation.
@@ -1424,13 +1424,26 @@ namespace Elephant
     // Extract a scalar string value: "key": "value" → "value"
     private static string ExtractStringValue(string json, string key)
     {
-      // Uses the first occurrence of the key anywhere in the text. The single space after the
-      // colon must match the writer's format. A null literal does not match, since it has no
-      // opening quote, so the result is null.
+      // Uses the first occurrence of the key in the outermost object (the text starts with its
+      // '{'); keys in nested objects, such as user strings, and text inside strings are skipped.
+      // The single space after the colon must match the writer's format. A null literal does not
+      // match, since it has no opening quote, so the result is null.
       string marker = "\"" + key + "\": \"";
-      // IndexOf(string) with no comparison argument uses the current culture. The key text is
-      // ASCII.
-      int start = json.IndexOf(marker);
+      int start = -1;
+      int depth = 0;
+      for (int i = 0; i < json.Length; i++)
+      {
+        char c = json[i];
+        if (c == '{' || c == '[') depth++;
+        else if (c == '}' || c == ']') depth--;
+        else if (c == '"')
+        {
+          if (depth == 1 && string.CompareOrdinal(json, i, marker, 0, marker.Length) == 0) { start = i; break; }
+          // Any other string is skipped whole, so braces inside it are not counted.
+          i = FindClosingQuote(json, i + 1);
+          if (i < 0) break;
+        }
+      }
       if (start < 0) return null;
       start += marker.Length;
       int end = FindClosingQuote(json, start);
@@ -1441,7 +1454,8 @@ namespace Elephant
     // Extract a nested brace/bracket value: "key": {... } or "key": [...] or "key": null
     private static string ExtractBracedValue(string json, string key)
     {
-      // Matches the same first-occurrence key with one space after the colon.
+      // Matches the first occurrence of the key anywhere in the text, with one space after the
+      // colon.
       string marker = "\"" + key + "\": ";
       int start = json.IndexOf(marker);
       if (start < 0) return null;

@@ -39,7 +39,8 @@ public class ArchiveTests
     }
 
     // P8: inside a git work tree each save commits its snapshot and the index, and nothing else.
-    // The folder's name holds a space, which must reach git as one argument.
+    // The folder's name holds a space, which must reach git as one argument; a hook that writes
+    // much to git's error stream does not stall the commits.
     [Fact]
     public void GitWorkTree_CommitsSnapshotAndIndexOnly()
     {
@@ -50,6 +51,9 @@ public class ArchiveTests
         Git(repo, "config user.email tester@example.com");
         File.WriteAllText(Path.Combine(repo, "staged.txt"), "not the plug-in's");
         Git(repo, "add staged.txt");
+        string hook = Path.Combine(repo, ".git", "hooks", "pre-commit");
+        File.WriteAllText(hook, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x >&2\n");
+        File.SetUnixFileMode(hook, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var doc = Host.NewDoc();
         doc.AddObject(Host.Box(1, 1, 1));
         string model = Path.Combine(repo, "model.3dm");
@@ -130,12 +134,15 @@ public class ArchiveTests
         Assert.Equal(4, snap.Objects.Single(o => o.Id == unstamped.Id.ToString()).Area!.Value, 9);
     }
 
-    // P13: the sidecar readers, on sidecars the plug-in wrote.
+    // P13: the sidecar readers, on sidecars the plug-in wrote; user strings named like absent
+    // fields are not read as those fields.
     [Fact]
     public void SidecarReaders_ReadWhatThePluginWrote()
     {
         var doc = Host.NewDoc();
         var kept = doc.AddObject(Host.Box(1, 1, 1));
+        kept.Attributes.SetUserString("tag", "v9");
+        kept.Attributes.SetUserString("color", "red");
         var gone = doc.AddObject(Host.Box(2, 2, 2));
         string model = Path.Combine(Host.NewFolder(), "model.3dm");
         Host.Save(doc, model);
@@ -149,6 +156,8 @@ public class ArchiveTests
         var first = SidecarWriter.ReadFromPath(sidecars[0]);
         Assert.Equal(new[] { Host.Id(kept), Host.Id(gone) }.Order(StringComparer.Ordinal), first.Objects.Select(o => o.Id));
         Assert.Equal(8, first.Objects.Single(o => o.Id == Host.Id(gone)).Volume!.Value, 9);
+        Assert.Null(first.Tag);
+        Assert.Null(first.Objects.Single(o => o.Id == Host.Id(kept)).Color);
         Assert.Equal(new[] { Host.Id(gone) }, SidecarWriter.ExtractRemovedIdsFromHeader(sidecars[1]));
         Assert.Empty(SidecarWriter.ExtractRemovedIdsFromHeader(sidecars[0]));
         Assert.Equal(first.Objects.Select(o => o.Id), SidecarWriter.ExtractStableIds(sidecars[0]));

@@ -159,6 +159,17 @@ public class ChangeTrackingTests
         Assert.Equal("[\"P-1\", \"P-2\"]", key.GetProperty("sample_values").GetRawText());
         Assert.Equal(new[] { Host.Id(box), Host.Id(square), Host.Id(gone) }.Order(StringComparer.Ordinal),
             index.GetProperty("stable_ids_ever_seen").EnumerateArray().Select(i => i.GetString()));
+
+        // A save while the index can't be read leaves it as it was, ids ever seen included.
+        string indexPath = Path.Combine(SidecarWriter.GetArchiveDir(model), "_index.json");
+        string before = File.ReadAllText(indexPath);
+        int mark = Host.Log.Length;
+        using (File.Open(indexPath, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            doc.Save(model);
+            Host.WaitFor(() => Host.Log[mark..].Contains("Elephant: index update skipped"));
+        }
+        Assert.Equal(before, File.ReadAllText(indexPath));
     }
 
     // P10: a model opened with snapshots beside it diffs its first save against the latest one.

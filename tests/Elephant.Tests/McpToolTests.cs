@@ -61,9 +61,9 @@ public class McpToolTests(McpWorkspace w) : IClassFixture<McpWorkspace>
     internal static string Handle(McpServer server, string tool, object args) =>
         server.Handle(JsonSerializer.Serialize(new { jsonrpc = "2.0", id = 1, method = "tools/call", @params = new { name = tool, arguments = args } }));
 
-    JsonElement Call(string tool, object args)
+    JsonElement Call(string tool, object args, string? root = null)
     {
-        var result = JsonDocument.Parse(Handle(new McpServer(w.Root), tool, args)).RootElement.GetProperty("result");
+        var result = JsonDocument.Parse(Handle(new McpServer(root ?? w.Root), tool, args)).RootElement.GetProperty("result");
         string text = result.GetProperty("content")[0].GetProperty("text").GetString()!;
         Assert.False(result.GetProperty("isError").GetBoolean(), text);
         return JsonDocument.Parse(text).RootElement;
@@ -152,6 +152,18 @@ public class McpToolTests(McpWorkspace w) : IClassFixture<McpWorkspace>
         Assert.Equal([w.KeelId, w.FrameId], Strings(parents, "id"));
         Assert.Equal(["brep", "extrusion"], Strings(parents, "type"));
         Assert.Equal(1, result.GetProperty("depth_reached").GetInt32());
+
+        // c comes from a and b, which both come from p (from q): p is walked once, then marked.
+        string diamond = Path.Combine(Host.NewFolder(), "d.3dm");
+        SidecarWriter.Write(diamond, new SnapshotData
+        {
+            SnapshotTimeUtc = "2026-01-01T00:00:00Z",
+            Objects = [new() { Id = "c", Type = "brep", ParentIds = ["a", "b"] }, new() { Id = "a", Type = "brep", ParentIds = ["p"] },
+                new() { Id = "b", Type = "brep", ParentIds = ["p"] }, new() { Id = "p", Type = "brep", ParentIds = ["q"] }],
+        });
+        var tree = Call("find_lineage", new { elephant_path = ".elephant", model = "d.3dm", stable_id = "c" }, Path.GetDirectoryName(diamond)).GetProperty("tree");
+        Assert.Equal("q", tree.GetProperty("parents")[0].GetProperty("parents")[0].GetProperty("parents")[0].GetProperty("id").GetString());
+        Assert.Equal("{\"id\":\"p\",\"cycle\":true}", tree.GetProperty("parents")[1].GetProperty("parents")[0].GetRawText());
     }
 
     [Fact]

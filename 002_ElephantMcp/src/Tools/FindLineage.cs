@@ -216,9 +216,8 @@ public static class FindLineage
         sb.Append('{');
         sb.Append("\"id\":").Append(JsonRpc.EscapeString(id));
 
-        // visited holds only the ids on the current root-to-node path, because each id is removed
-        // on return. A shared ancestor reached by two branches is emitted in full twice; only a
-        // true loop back to an ancestor is marked cycle.
+        // visited holds every id already expanded in this walk, so a loop back to an ancestor and
+        // a shared ancestor reached by a second branch are both marked cycle, not walked again.
         if (visited.Contains(id))
         {
             sb.Append(",\"cycle\":true}");
@@ -265,8 +264,7 @@ public static class FindLineage
             return;
         }
 
-        // Added only just before recursing and removed after the children close, which makes this
-        // a path guard and not a global seen-set.
+        // Added just before recursing and kept, which makes this a seen-set for the whole walk.
         visited.Add(id);
         sb.Append(",\"parents\":[");
         for (int i = 0; i < obj.ParentIds.Count; i++)
@@ -278,7 +276,6 @@ public static class FindLineage
         }
         sb.Append(']');
         sb.Append('}');
-        visited.Remove(id);
     }
 
     /// <summary>

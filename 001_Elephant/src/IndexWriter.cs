@@ -332,15 +332,9 @@ namespace Elephant
             // Null means "no index yet" and an empty list means "index present but no ids".
             // Callers must not treat the two the same way.
             if (!File.Exists(path)) return null;
-            try
-            {
-                string json = File.ReadAllText(path, Utf8NoBom);
-                return ExtractStableIdsArray(json);
-            }
-            catch
-            {
-                throw; // unreadable index: writing without its ids would lose them
-            }
+            // A read failure is left to the caller: writing without the ids would lose them.
+            string json = File.ReadAllText(path, Utf8NoBom);
+            return ExtractStableIdsArray(json);
         }
 
         /// <summary>

@@ -44,23 +44,19 @@ namespace Elephant
     /// <summary>
     /// Computes a DeltaRecord from two SnapshotData instances.
     ///
-    /// v5.0 W4: uses UUID-based identity (id field) per spec 2.8.
-    /// v5.0 W6: adds layers_added/removed/modified per spec 2.10.
+    /// Uses UUID-based identity (id field), and adds layers_added/removed/modified.
     ///
-    /// v5.3.0 W3: schema-aware field diffing per v5.2 spec 3.2.11.
+    /// Schema-aware field diffing.
     /// Soft-bump rule: a field becomes diff-eligible on a transition pair
     /// only when both snapshots are at ≥ the schema version where the field
-    /// was added. Bridge observation v4→v5 (4 docs each side):
-    /// collect-on-read counters and dead handlers like
-    /// `HandleAddRhinoMaterial` produce 29 spurious material-diffs
-    /// because the v4 reader doesn't capture material fields. Filter is a
-    /// no-op for v5↔v5 transitions where the gated field set is empty. See:
-    /// DEVS/DEBATE_v5_3_0_W1_UUID_SCHEMA_BUMP.md.
+    /// was added. An older snapshot lacks the fields added after it, so
+    /// diffing them would report spurious changes. Filter is a
+    /// no-op for v5↔v5 transitions where the gated field set is empty.
     /// </summary>
     public static class DeltaComputer
     {
         /// <summary>
-        /// Field → first-added-in-schema version (per spec 2.15a.3). Fields
+        /// Field → first-added-in-schema version. Fields
         /// not in this table are treated as v1 ("present since start"). The
         /// table predates this addition; v1 fields are NOT added to it
         /// retroactively (no semantic change from defaulting).
@@ -97,16 +93,15 @@ namespace Elephant
             };
 
         /// <summary>
-        /// v5.3.0 W3 test hook: spec 2.15a.3 first-added-schema table view.
-        /// Used by the framework runner to verify (1) defaulting, (2)
-        /// gating truth table, (3) one-directional rule.
+        /// Test hook: a read-only view of the first-added-schema table, to
+        /// verify (1) defaulting, (2) gating truth table, (3) one-directional rule.
         /// </summary>
         internal static IReadOnlyDictionary<string, int> SchemaTable => FieldAddedInSchema;
 
         /// <summary>
         /// Returns true if both endpoints are at ≥ the schema version at
         /// which the field was added — i.e. the diff is meaningful for the
-        /// pair. Per spec 2.15a.3 the soft-bump rule.
+        /// pair. This is the soft-bump rule.
         /// </summary>
         internal static bool BothTrack(string field, int oldSchema, int newSchema)
         {
@@ -119,7 +114,7 @@ namespace Elephant
 
         /// <summary>
         /// Compute added / removed / modified between two snapshots.
-        /// Identity is now the UUID `id` field (v5.0).
+        /// Identity is the UUID `id` field.
         /// Ordering: added sorted, removed sorted, modified sorted by id —
         /// keeps committed delta JSON byte-stable across runs.
         /// </summary>
@@ -193,7 +188,7 @@ namespace Elephant
             modified.Sort((a, b) => string.Compare(
                 a.Id, b.Id, StringComparison.Ordinal));
 
-            // v5.1.0 W1: lineage — for each added object, find PARENT_IDS
+            // Lineage — for each added object, find PARENT_IDS
             // values that match objects in the `removed` set (i.e. the
             // original parents that are about to disappear, having been
             // consumed by a boolean op or replaced). Emit one
@@ -226,12 +221,9 @@ namespace Elephant
                 Lineage         = lineage.Count > 0 ? lineage : null
             };
 
-            // v5.0 W6: layers diff. v5.3.0 W3: gated on schema bump (layers
-            // were added in v5.0 W6, so any v4→v5 PAIR would still fire the
-            // ungated diff and produce false positives — see Bridge .914c5
-            // observation: all 4 v5.0 docs had `layers.added == 4` because
-            // the reader loop in SaveTracker.cs:4592-4595 was found to have
-            // returned zero LayerRecords on every fire).
+            // Layers diff, gated on schema bump (layers were added in
+            // schema 5, so any v4→v5 PAIR would otherwise fire the ungated
+            // diff and report every layer as added).
             if (BothTrack("layers", oldSchema, newSchema))
             {
                 // When the gate fails, the layer lists on result are never assigned here.
@@ -242,7 +234,7 @@ namespace Elephant
         }
 
         /// <summary>
-        /// Per spec 2.10: compute layer-level added / removed / modified, keyed by
+        /// Compute layer-level added / removed / modified, keyed by
         /// stable layer UUID. Sorted by id for byte-stable delta JSON.
         /// </summary>
         static void ComputeLayerDelta(SnapshotData oldSnap, SnapshotData newSnap, DeltaRecord result)
@@ -320,8 +312,7 @@ namespace Elephant
         /// Compares two object records with the same id field by field.
         /// Each diff records only fields that actually changed.
         ///
-        /// v5.3.0 W3: each comparison wrapped in a BothTrack gate per v5.2
-        /// spec 3.2.11 + 2.15a.3. When old or new snapshot is at a schema
+        /// Each comparison is wrapped in a BothTrack gate. When old or new snapshot is at a schema
         /// version < the field's `field_added_in_schema`, the diff is
         /// no-op for that field — the data simply isn't there to diff.
         /// </summary>
@@ -341,7 +332,7 @@ namespace Elephant
             if (BothTrack("name", oldSchema, newSchema)
                 && NeqStr(old.Name, cur.Name))                                        changed.Add("name");
 
-            // v5.3.0 W3 OBS-4: hoist the geomChanged gate out of measured_geometry.
+            // The geomChanged gate is computed once, ahead of the measurements.
             bool geomChanged = NeqStr(old.GeomHash, cur.GeomHash);
 
             // geomChanged is computed even when geom_hash itself is not compared for this pair,
@@ -354,7 +345,7 @@ namespace Elephant
 
             // v4 fields. Deterministic-source fields are gated on the field's
             // own table row; source companions ride along (conditional).
-            // INV-2: when a deterministic field doesn't BothTrack but its
+            // When a deterministic field doesn't BothTrack but its
             // source companion changed, the field is NOT added to `changed`.
             if (BothTrack("color", oldSchema, newSchema))
             {
@@ -390,9 +381,9 @@ namespace Elephant
             if (BothTrack("groups", oldSchema, newSchema)
                 && GroupsString(old.Groups) != GroupsString(cur.Groups))               changed.Add("groups");
 
-            // v5.0 W6 geometric measurements. v5.2.2 FIX-G4a-2 + v5.3.0 W3 OBS-4:
+            // Geometric measurements (schema 6):
             // gated on the field's own table row AND geom_hash changed
-            // (gate hoisted to the top of the function).
+            // (gate computed above).
             if (BothTrack("length", oldSchema, newSchema)
                 && geomChanged && NeqDoubleEps(old.Length, cur.Length, tol))           changed.Add("length");
             // Tolerance is scaled to the unit's dimension. With tol = 0.01, area uses 0.0001 and
@@ -448,7 +439,7 @@ namespace Elephant
             return a.Value != b.Value;
         }
 
-        // v5.0 W6: epsilon-tolerant double comparison for geometric
+        // Epsilon-tolerant double comparison for geometric
         // measurements. CAD computes Length/Area/Volume non-deterministically;
         // use the absolute tolerance to keep spurious "changed" entries out.
         static bool NeqDoubleEps(double? a, double? b, double eps)

@@ -5,8 +5,8 @@ using Rhino.Geometry;
 namespace Elephant
 {
     /// <summary>
-    /// Optional geometric metrics for v2 snapshot emission — per-object area,
-    /// length, volume, and centroid populated by VS-B2.
+    /// Optional geometric metrics for snapshot emission — per-object area,
+    /// length, volume, and centroid.
     ///
     /// Every metric is emitted as null on the JSON record when the object does
     /// not have that property (e.g. volume on an open surface) or when the
@@ -20,7 +20,7 @@ namespace Elephant
         /// <summary>Per-snapshot wall-clock budget for geometric metrics. If the
         /// accumulated area/volume/centroid computation time exceeds this budget for
         /// a given snapshot, the remaining objects have those metrics set to null and
-        /// encoded under skipped_metrics instead of aborting the save.</summary>
+        /// encoded under metrics_skipped instead of aborting the save.</summary>
         public static readonly TimeSpan DefaultBudget = TimeSpan.FromSeconds(5);
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace Elephant
                     ComputeBrepCheap(brep, ref m);
                     ComputeBrepExpensive(brep, tolerance, budget, ref m);
                     break;
-                // The shown code never checks for exhaustion partway through a computation. One
+                // Exhaustion is never checked partway through a computation. One
                 // slow call can therefore push the accumulated time well past the budget, and the
                 // skips only start with the next check.
                 case Extrusion extrusion:
@@ -160,7 +160,7 @@ namespace Elephant
 
         private static void ComputeBrepExpensive(Brep brep, double tol, MetricBudget budget, ref GeometricMetrics m)
         {
-            // Volume + centroid: solid breps only. VolumeMassProperties::Compute returns
+            // Volume + centroid: solid breps only. VolumeMassProperties.Compute returns
             // null on open breps, so we gate on IsClosed to avoid the no-op call.
             if (m.IsClosed == true)
             {

@@ -7,15 +7,15 @@ using System.Text;
 namespace Elephant
 {
     /// <summary>
-    /// v3.6 Option B Phase 0: write per-archive `_index.json` alongside N1 sidecars.
+    /// Write per-archive `_index.json` alongside the sidecars.
     /// Turns "how many saves follow snapshot X / which layers changed over the group
     /// / what's the latest aggregate type distribution" from an O(n) walk into O(1)
     /// reads. The index is a derivative of the sidecars — rebuildable from scratch
-    /// at any time — and is materialized by SnapshotEmitter on every successful
+    /// at any time — and is materialized by ElephantPlugin on every successful
     /// sidecar write.
     ///
-    /// v2 additions (VS-C1/T7a): stable_ids_ever_seen and latest_user_string_keys
-    /// enable box representation without reading any sidecars. Dedup is O(1) per
+    /// v2 additions: stable_ids_ever_seen and latest_user_string_keys
+    /// answer id and key questions without reading any sidecars. Dedup is O(1) per
     /// object via HashSet; sample-value yield caps prevent unbounded memory growth
     /// on archives with high-cardinality keys (e.g. unique GUIDs per object).
     ///
@@ -41,7 +41,7 @@ namespace Elephant
     ///
     /// Invariants:
     ///   - Always corresponds to the most-recently-WRITTEN sidecar in this archive.
-    ///   - Mutated synchronously after each successful sidecar write. Emitter thread-safety
+    ///   - Mutated synchronously after each successful sidecar write. The plug-in's capture gate
     ///     guarantees one writer per archive at a time, so no locking needed beyond that.
     ///   - Atomic via tmp + replace, matching SidecarWriter's discipline.
     ///   - stable_ids_ever_seen is cumulative: NOT reset on wipe (git semantics —
@@ -83,7 +83,7 @@ namespace Elephant
                 = new Dictionary<string, int>();
             public List<LayerStat> LatestLayers { get; set; }
                 = new List<LayerStat>();
-            // v2 box-representation fields (VS-C1/T7a)
+            // v2 fields
             public List<KeyStat> LatestUserStringKeys { get; set; }
                 = new List<KeyStat>();
             public List<string>  StableIdsEverSeen  { get; set; }
@@ -100,7 +100,7 @@ namespace Elephant
             public double  TotalVolume  { get; set; }
         }
 
-        // v2 box-representation: per-key distinct sample values (max 5) + total occurrence count.
+        // v2: per-key distinct sample values (max 5) + total occurrence count.
         public class KeyStat
         {
             public string?     Key             { get; set; }
@@ -123,7 +123,7 @@ namespace Elephant
         /// ids previously seen in this archive (from prior index), and the current
         /// sidecar count.
         ///
-        /// v2 box-representation fields:
+        /// v2 fields:
         ///   LatestUserStringKeys — distinct keys across all objects, with occurrence
         ///     counts and up to MaxSampleValuesPerKey distinct sample values per key.
         ///     O(unique_keys × MaxSampleValuesPerKey) memory regardless of archive size.
@@ -132,7 +132,7 @@ namespace Elephant
         ///     O(1) per object via HashSet; output sorted for byte-deterministic JSON.
         ///
         /// stable_ids_ever_seen is the one non-derivable field in _index.json. All other
-        /// fields are rebuildable from the N1 sidecars.
+        /// fields are rebuildable from the sidecars.
         /// </summary>
         public static IndexData Build(
             SnapshotData snapshot,
@@ -207,7 +207,7 @@ namespace Elephant
             layerList.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.Ordinal));
             index.LatestLayers = layerList;
 
-            // ---- v2: user_string key statistics (VS-C1/T7a) ------------------
+            // ---- v2: user_string key statistics ------------------
             //
             // Tracks occurrence count + up to MaxSampleValuesPerKey unique values
             // per key across all objects in this snapshot. Memory is
@@ -254,7 +254,7 @@ namespace Elephant
                 });
             }
 
-            // ---- v2: stable_ids_ever_seen (VS-C1/T7a) -------------------------
+            // ---- v2: stable_ids_ever_seen -------------------------
             //
             // HashSet-accumulate prior ids, then union with current snapshot ids.
             // O(1) per object regardless of history length — NOT O(n²).
@@ -324,7 +324,7 @@ namespace Elephant
         /// Returns null if no prior index exists (fresh archive start); returns empty
         /// list if the index exists but the field is absent or malformed (v1 index).
         /// An index that exists but can't be read throws, so the caller skips this update.
-        /// Used by SnapshotEmitter to supply priorStableIds to Build.
+        /// Used by ElephantPlugin to supply priorStableIds to Build.
         /// </summary>
         public static List<string>? ReadPriorStableIds(string archiveDir)
         {
@@ -338,7 +338,7 @@ namespace Elephant
         }
 
         /// <summary>
-        /// Count existing sidecar files in an archive dir. Used by the emitter to bump
+        /// Count existing sidecar files in an archive dir. Used by the plug-in to bump
         /// save_count after a successful sidecar write. Excludes _index.json itself.
         /// </summary>
         public static int CountSidecarsInDir(string archiveDir)
@@ -419,7 +419,7 @@ namespace Elephant
             }
             sb.Append("],\n");
 
-            // v2: latest_user_string_keys (VS-C1/T7a)
+            // v2: latest_user_string_keys
             sb.Append("  \"latest_user_string_keys\": [");
             if (index.LatestUserStringKeys != null && index.LatestUserStringKeys.Count > 0)
             {
@@ -444,7 +444,7 @@ namespace Elephant
             }
             sb.Append("],\n");
 
-            // v2: stable_ids_ever_seen (VS-C1/T7a)
+            // v2: stable_ids_ever_seen
             sb.Append("  \"stable_ids_ever_seen\": [");
             if (index.StableIdsEverSeen != null && index.StableIdsEverSeen.Count > 0)
             {

@@ -75,7 +75,7 @@ namespace Elephant
         }
 
         /// <summary>
-        /// Called from SnapshotEmitter.OnAddRhinoObject to record which objects
+        /// Called from ElephantPlugin.OnAddRhinoObject to record which objects
         /// were added during a command.
         /// </summary>
         public static void NotifyObjectAdded(RhinoObject obj)

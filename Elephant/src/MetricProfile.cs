@@ -176,7 +176,7 @@ namespace Elephant
             foreach (var s in _samples)
             {
                 // A missing key leaves agg at the default (0, 0.0, 0), so the first sample starts
-                // from zero. The tuple is a value type, so it has to be written back on line 165.
+                // from zero. The tuple is a value type, so it has to be written back below.
                 byMetric.TryGetValue(s.MetricName, out var agg);
                 agg.Count++;
                 agg.TotalMs += s.ElapsedMs;

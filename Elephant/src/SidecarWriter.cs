@@ -7,14 +7,14 @@ namespace Elephant
 {
   // Atomic sidecar JSON write for Elephant snapshots + schema-version-aware reader.
   //
-  // Path layout (per Spec 2 §2.4):
+  // Path layout:
   //   <parent_of_doc>/.elephant/<doc_filename>/<ISO-8601-ms>.json
   // Example:
   //   D:/projects/foo/.elephant/bar.3dm/2026-05-16T03-00-00.123Z.json
   //
   // Atomicity: write to <name>.tmp first, then File.Move, or File.Replace
   // when the archive already exists. Caller is expected to provide a snapshot
-  // built by SnapshotReader.Build().
+  // built by Snapshot.Capture().
   //
   // JSON serialization is hand-rolled — the snapshot structure is small and fixed,
   // and we want zero external dependencies (Elephant's posture). UTF-8 without BOM.
@@ -45,7 +45,7 @@ namespace Elephant
       // timestamp target the same file and the later one replaces the earlier.
       var archiveDir = GetArchiveDir(rhinoDocPath);
 
-      // Archive filename: stable-key timestamp (S1 D8). Colons → dashes for FAT32.
+      // Archive filename: stable-key timestamp. Colons → dashes for FAT32.
       var ts = (snapshot.SnapshotTimeUtc ?? "unknown").Replace(":", "-");
       // A time of "12:34:56.789Z" becomes "12-34-56.789Z.json", and a null time becomes
       // "unknown.json".
@@ -139,7 +139,7 @@ namespace Elephant
       catch { return null; }
     }
 
-    // ─── D3 backward-reference expander ────────────────────────────────
+    // ─── Backward-reference expander ────────────────────────────────
     // Streaming-safe: read parent's last_changes.removed[] without parsing
     // the entire parent file. Bounded by `maxHeaderBytes` of read; the
     // last_changes block lives near the head of the JSON, before the
@@ -222,7 +222,7 @@ namespace Elephant
 
     // Enumerate every object's stable `id` from a sidecar file without
     // materializing full ObjectRecords (cheap streaming scan; bounded by
-    // file size but no allocation per object). Outstar's D3c cascade reach
+    // file size but no allocation per object). Outstar's cascade reach
     // signal uses this to ask "does the parent still contain an object
     // with id X?" without paying full-parse cost.
     //
@@ -276,7 +276,7 @@ namespace Elephant
     // ─── Hand-rolled JSON serialization ──────────────────
 
     // Hand-rolled JSON serializer for SnapshotData. Internal so the unit
-    // tests in src/test/ can construct a SnapshotData (with primitives only,
+    // tests in tests/ can construct a SnapshotData (with primitives only,
     // no Rhino runtime objects), serialize, and assert byte-stability of
     // the output across calls.
     internal static string ToJson(SnapshotData s)
@@ -298,7 +298,7 @@ namespace Elephant
       if (!string.IsNullOrEmpty(s.Tag))
         sb.Append("  \"tag\": " + JsonString(s.Tag) + ",\n");
 
-      // Schema v7: doc metadata fields. Always-emit scalars when populated;
+      // Doc metadata fields. Always-emit scalars when populated;
       // omit when empty so MCP clients can distinguish "no tolerance recorded" (omitted)
       // from "tolerance explicitly 0" (emitted as 0.0).
       if (!string.IsNullOrEmpty(s.RhinoDocFullPath))
@@ -326,7 +326,7 @@ namespace Elephant
 
       // Human-intent + author-stamp fields, emitted right after the doc
       // metadata scalars. All three omitted entirely when null/empty —
-      // pre-v13 sidecars stay byte-identical.
+      // older sidecars stay byte-identical.
       if (!string.IsNullOrEmpty(s.Notes))
         sb.Append("  \"doc_notes\": " + JsonString(s.Notes) + ",\n");
       // The author stamps use the same emit-when-non-empty rule, so a save without them writes no
@@ -336,10 +336,10 @@ namespace Elephant
       if (!string.IsNullOrEmpty(s.SavedByMachine))
         sb.Append("  \"saved_by_machine\": " + JsonString(s.SavedByMachine) + ",\n");
 
-      // ─── Layers[] array (ADR 2026-05-22, v16.3) ────────────
+      // ─── Layers[] array ────────────
       // Per-layer attribute snapshot. Omitted entirely when Layers is null
       // (never-computed) or empty (doc with zero user-visible layers — none
-      // in practice since Rhino always has Default). Matches v15 contract.
+      // in practice since Rhino always has Default).
       if (s.Layers != null && s.Layers.Count > 0)
       {
         // Layers are written one per line with single-line bodies, using a four-space indent.
@@ -378,7 +378,7 @@ namespace Elephant
         sb.Append("},\n");
       }
 
-      // ADR 2026-05-20: last_changes is a nested structure (added/removed/modified split),
+      // last_changes is a nested structure (added/removed/modified split),
       // always emitted when populated. Position: before objects[] so streaming
       // parsers can read it near file head (matches C# record-field order).
       // When LastChanges is null (sentinel "never computed"), omit entirely.
@@ -414,7 +414,7 @@ namespace Elephant
       return sb.ToString();
     }
 
-    // Nested last_changes writer (ADR 2026-05-20).
+    // Nested last_changes writer.
     //
     // modified[] uses a multiline fields layout (matching existing sidecar
     // rhythm for byte-stable diffs). added[], removed[], lineage[] stay
@@ -454,7 +454,7 @@ namespace Elephant
       }
       sb.Append("],\n");
 
-      // modified[] — MULTILINE layout per ADR. Each entry on its own line so
+      // modified[] — MULTILINE layout. Each entry on its own line so
       // adding/removing one entry diffs as a single +/- hunk in git.
       sb.Append("    \"modified\": [");
       // An empty modified list is written as "[]" on one line. A non-empty one puts each entry on
@@ -509,7 +509,7 @@ namespace Elephant
         sb.Append("    ]");
       }
 
-      // D8 layer diff — only emit the companion arrays when at least one
+      // Layer diff — only emit the companion arrays when at least one
       // change occurred, mirroring the `lineage[]` convention. Avoids
       // bloating small doc sidecars with empty arrays.
       if ((d.LayersAdded?.Count    ?? 0) > 0
@@ -582,7 +582,7 @@ namespace Elephant
       if (!string.IsNullOrEmpty(r.ParentId))
         sb.Append(", \"parent_id\": " + JsonString(r.ParentId));
 
-      // ArchiveNote 2026-05-23: layer is the definition site for these fields,
+      // The layer is the definition site for these fields,
       // so each is emitted unconditionally when explicitly set rather than
       // following a per-object "emit only when ByLayer" rule.
       if (r.PlotWeight.HasValue)
@@ -632,7 +632,7 @@ namespace Elephant
       }
       sb.Append(indent + "  \"geom_hash\": " + JsonString(r.GeomHash) + ",\n");
 
-      // ColorSource (ADR 2026-05-21): when present, the rgb in `color` is
+      // ColorSource: when present, the rgb in `color` is
       // the resolved value from the named source; when absent, `color` is
       // not emitted. Same emission rule across the other attribute-source
       // pairs below.
@@ -683,7 +683,7 @@ namespace Elephant
         sb.Append("],\n");
       }
 
-      // v5: only-include-when-computed semantics — distinguishes "not
+      // Only-include-when-computed semantics — distinguishes "not
       // applicable | unsupported type" from "value 0". Avoids 0 for null
       // ambiguity that MCP clients would otherwise need to special-case.
       if (r.Length.HasValue)
@@ -728,7 +728,7 @@ namespace Elephant
         sb.Append("],\n");
       }
 
-      // Lineage: only-when-populated (ADR 2026-05-21). Most objects have empty
+      // Lineage: only-when-populated. Most objects have empty
       // ParentIds — emit only on explicit lineage event (bake, block-def,
       // duplicate-with-graft).
       if (r.ParentIds != null && r.ParentIds.Count > 0)
@@ -829,14 +829,14 @@ namespace Elephant
       s.Tag = ExtractStringValue(json, "tag");
       // A missing or non-numeric count leaves ObjectCount at its default.
       if (int.TryParse(ExtractRawValue(json, "object_count"), out int oc)) s.ObjectCount = oc;
-      // SchemaVersion — default (pre-v7) is "1". Readers downgrade-tolerate,
+      // SchemaVersion — absent in the oldest sidecars. Readers downgrade-tolerate,
       // meaning a v1 sidecar parses cleanly and its objects just have null
-      // v5 metric fields + Outstar treats them as "no metrics yet."
+      // metric fields + Outstar treats them as "no metrics yet."
       if (int.TryParse(ExtractRawValue(json, "schema_version"), out int sv)) s.SchemaVersion = sv;
 
-      // v7 doc-metadata fields. All optional — pre-v7 sidecars don't have them.
+      // Doc-metadata fields. All optional — older sidecars don't have them.
       s.RhinoDocFullPath = ExtractStringValue(json, "rhino_doc_full_path");
-      // The v7 fields are optional. A missing key leaves the property null.
+      // A missing key leaves the property null.
       s.Units = ExtractStringValue(json, "units");
       s.RhinoVersion = ExtractStringValue(json, "rhino_version");
       s.DocSha256 = ExtractStringValue(json, "doc_sha256");
@@ -873,7 +873,7 @@ namespace Elephant
       s.SavedByUser = ExtractStringValue(json, "saved_by_user");
       s.SavedByMachine = ExtractStringValue(json, "saved_by_machine");
 
-      // ─── v16.3: layers[] array ───────────────────────────
+      // ─── layers[] array ───────────────────────────
       string layersArr = ExtractBracedValue(json, "layers");
       // "layers" is matched with its closing quote and a colon, so the "layers_added" keys inside
       // last_changes do not match this marker.
@@ -885,14 +885,14 @@ namespace Elephant
       return s;
     }
 
-    // ADR 2026-05-22 (v16.3): layers[] parser.
+    // layers[] parser.
     //
     // Walks the raw `[...]` array content; for each top-level object body
     // (string-aware brace pairing, reused from the objects[] parser),
     // delegates to ParseLayerBlock. Layer order is preserved from the file.
     //
     // Returns null when no {...} blocks parse — caller treats null as
-    // "this sidecar predates v16.3 or has zero layers".
+    // "this sidecar predates layers[] or has zero layers".
     internal static System.Collections.Generic.List<LayerRecord> ParseLayers(string raw)
     {
       // The raw input includes the surrounding '[' and ']'. Only brace pairs at depth zero become
@@ -1008,7 +1008,7 @@ namespace Elephant
     // (assembly tags, curly-brace linguistic categories).
     //
     // The naive surrounding-block approach also fails under Rhino 8's
-    // deep-property serialization (issue #10): user_strings values can't
+    // deep-property serialization: user_strings values can't
     // be detected safely with substring search. Combining string-state-
     // aware brace tracking with substring sub-extraction inside each block
     // handles both cases.
@@ -1042,7 +1042,7 @@ namespace Elephant
         // to find the matching close. Do NOT use LastIndexOf — on the last
         // object of the array, that catches the array-close `]` and any
         // string-value braces inside user_strings, producing the
-        // LastIndexOf-walks-off-the-end bug that issue #10 surfaced.
+        // LastIndexOf-walks-off-the-end bug.
         int blockEnd = FindObjectEnd(json, idMarker);
         // An object that never closes, such as in a truncated file, ends the scan and keeps the
         // records already found.
@@ -1120,10 +1120,10 @@ namespace Elephant
       // quotes and returns null.
       r.UserStrings = ParseUserStrings(ExtractBracedValue(block, "user_strings"));
 
-      // ─── Effective attribute snapshots (ADR 2026-05-21) ──────────────
+      // ─── Effective attribute snapshots ──────────────
       // Each `*_source` enum tells the consumer where the resolved value
       // came from. Empty source = value sourced from the object itself
-      // (either its own setting, or v<16 record).
+      // (either its own setting, or an older record).
       r.Color           = ExtractStringValue(block, "color");
       // These keys contain the earlier ones as suffixes, but the marker includes the opening
       // quote, so "color" does not match "plot_color".

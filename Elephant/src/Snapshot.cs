@@ -30,7 +30,7 @@ namespace Elephant
         internal static long Phase1HashTicks;              // total ticks in GeomHash.Compute
         internal static long Phase1HashSkipped;            // # skipped via prior bbox+type reuse
         internal static long Phase1HashComputed;           // # performed a real hash
-        internal static long Phase1IdLookupTicks;          // pre4.5 fast-path BuildRecordSkeleton id resolution
+        internal static long Phase1IdLookupTicks;          // fast-path BuildRecordSkeleton id resolution
         internal static long Phase1LayerLookupTicks;       // doc.Layers[idx] + FullPath
         internal static long Phase1BboxTicks;              // GetBoundingBox + Round6 + double[][] alloc
         internal static long Phase1UserStringsTicks;       // GetUserStrings + per-key filter
@@ -46,7 +46,7 @@ namespace Elephant
         /// </summary>
         public static SnapshotData Capture(RhinoDoc doc, string filePath, SnapshotData prior = null)
         {
-            // Synchronous convenience over the 3-phase pipeline (pre7.3).
+            // Synchronous convenience over the 3-phase pipeline.
             var phase1 = CapturePhase1(doc, filePath, prior);
             CapturePhase2(phase1, CancellationToken.None);
             return CapturePhase3Assemble(phase1);
@@ -66,16 +66,15 @@ namespace Elephant
             try { tol = doc.ModelAbsoluteTolerance; } catch { }
             var budget = new MetricBudget(GeomMetrics.DefaultBudget);
 
-            // Phase 4 #1 (pre4.8): profiler is thread-local; per-snapshot
+            // The profiler is thread-local; per-snapshot
             // dumps are honest across concurrent captures.
             MetricProfile.BeginSnapshot();
 
-            // pre6.19: schema-to-schema bump invalidation. If the prior
+            // Schema-to-schema bump invalidation. If the prior
             // snapshot was written by a different Elephant build, its
             // MetricsSkipped lists were generated under different rules
-            // (e.g. the fillet_underflow -> pipe_oqv_threshold rename in
-            // pre6.19) and must not be carried forward — otherwise the new
-            // pre6.19 diagnostics never fire on unchanged objects. Trade:
+            // and must not be carried forward — otherwise the new
+            // build's diagnostics never fire on unchanged objects. Trade:
             // one full metrics pass per doc on first capture after bump.
             string priorVersion = prior?.ElephantVersion;
             // Only an exact ordinal match counts. A null or empty prior version, or any difference
@@ -152,13 +151,13 @@ namespace Elephant
                     if (priorRec != null && string.Equals(priorRec.GeomHash, rec.GeomHash, StringComparison.Ordinal))
                     {
                         CarryForwardMetrics(rec, priorRec);
-                        // pre6.19: also requeue if prior had real diagnostic
+                        // Also requeue if prior had real diagnostic
                         // skips written by a different build.
                         bool hasRealSkip = priorRec.MetricsSkipped != null && priorRec.MetricsSkipped.Count > 0;
                         // Skip lists are only trusted from the same build. With a matching
                         // version, a prior deferral is carried forward as-is and not retried.
                         bool schemaSkipStale = hasRealSkip && !priorVersionMatchesCurrent;
-                        // pre7: objects whose prior record lacks fields the current
+                        // Objects whose prior record lacks fields the current
                         // gates would populate are requeued so Phase 2 recomputes
                         // with the full field set.
                         bool metricFieldMissing = !hasRealSkip && ExpectedMetricsMissing(priorRec);
@@ -167,7 +166,7 @@ namespace Elephant
                         continue;
                     }
 
-                    // pre4.13: priority based on prior relationship —
+                    // Priority based on prior relationship —
                     //   0 = new object   (no prior record at all)
                     //   1 = hash changed  (had a prior, but geom or bbox moved)
                     //   2 = requeued unchanged object (above)
@@ -190,7 +189,7 @@ namespace Elephant
             {
                 ElephantVersion = Version,
                 SchemaVersion = CurrentSchemaVersion,
-                // pre6.21 (L-4): ship basename only — the user's filesystem
+                // Ship basename only — the user's filesystem
                 // path is a PII leak vector.
                 RhinoDocPath = Path.GetFileName(filePath),
                 SnapshotTimeUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
@@ -198,7 +197,7 @@ namespace Elephant
                 Objects = records
             };
 
-            // pre6.1: doc-level forensic fields (mirrors CaptureFromFile3dm)
+            // Doc-level forensic fields (mirrors CaptureFromFile3dm)
             long tDocFields = swSlice.ElapsedTicks;
             // Doc fields are filled on the partial snapshot here. ObjectCount and DocSha256 are
             // filled later, in Phase 3.
@@ -228,7 +227,7 @@ namespace Elephant
             catch { return null; }
         }
 
-        // pre7.3 Phase 2: runs on the caller thread. Sequential foreach over
+        // Phase 2: runs on the caller thread. Sequential foreach over
         // the queued jobs; each job's geometry is duplicated and metrics are
         // computed on the copy, which is disposed afterwards.
         internal static void CapturePhase2(Phase1Result state, CancellationToken ct)
@@ -267,7 +266,7 @@ namespace Elephant
             // state object. Phase 3 does not need Jobs.
             state.Jobs = null;   // release geometry+record refs
 
-            // pre6.19: dump the metric profile after Compute so exhaustion is
+            // Dump the metric profile after Compute so exhaustion is
             // visible next to the archive.
             string archiveDir = null;
             // The profile is dumped without an archive directory when there is no file path or the
@@ -280,7 +279,7 @@ namespace Elephant
             // skip list.
             if (state.Budget.Exhausted)
             {
-                // pre6.20: only count actual deferrals (MetricsSkipped non-empty).
+                // Only count actual deferrals (MetricsSkipped non-empty).
                 // Many closed objects write Volume=0 with an empty skip-list —
                 // that's Volume computed fast, not deferred.
                 int deferred = 0;
@@ -312,7 +311,7 @@ namespace Elephant
 
             state.PartialSnap.ObjectCount = state.Records.Count;
 
-            // pre7.3.4: doc 3dm SHA256 scales with doc size; timed into
+            // Doc 3dm SHA256 scales with doc size; timed into
             // Phase1FileHashTicks.
             try
             {
@@ -440,7 +439,7 @@ namespace Elephant
                     if (layer.PlotWeight > 0) rec.PlotWeight = layer.PlotWeight;
                     // A black plot color is omitted, as the default.
                     if (layer.PlotColor.ToArgb() != Color.Black.ToArgb()) rec.PlotColor = ArgbHex(layer.PlotColor);
-                    // pre6.1 N-5/N-6: material + linetype refs as raw indices.
+                    // Material + linetype refs as raw indices.
                     if (layer.LinetypeIndex >= 0) rec.LinetypeIndex = layer.LinetypeIndex;
                     if (layer.RenderMaterialIndex >= 0) rec.MaterialIndex = layer.RenderMaterialIndex;
                     layers.Add(rec);
@@ -505,7 +504,7 @@ namespace Elephant
             cur.MetricsSkipped = prior.MetricsSkipped;
         }
 
-        // pre7: returns true if the prior record lacks a metric field that the
+        // Returns true if the prior record lacks a metric field that the
         // current gates would populate for its type (and that was not explicitly
         // skipped). Forces recompute for any such record even when the geom hash
         // is unchanged.
@@ -631,7 +630,7 @@ namespace Elephant
             long tAttrSec = swSlice.ElapsedTicks;
             var rec = new ObjectRecord
             {
-                Id = id,   // pre4.5: reuse id computed by the caller
+                Id = id,   // reuse id computed by the caller
                 Type = type,
                 Layer = layer,
                 Name = name,
@@ -684,7 +683,7 @@ namespace Elephant
             rec.FaceCount   = m.FaceCount;
             rec.EdgeCount   = m.EdgeCount;
             rec.VertexCount = m.VertexCount;
-            // pre6.15: record which metric keys were auto-skipped this snapshot
+            // Record which metric keys were auto-skipped this snapshot
             // so inter-snap deltas can flag bucket transitions as topological
             // events rather than metric drift.
             rec.MetricsSkipped = m.Skipped;
@@ -806,7 +805,7 @@ namespace Elephant
         /// </summary>
         private static double Round6(double v) => Math.Round(v, 6);
 
-        // v0.1 fallback: extract snapshot from a saved .3dm without a running Rhino.
+        // Fallback: extract snapshot from a saved .3dm without a running Rhino.
         // Used by: batch-snapshot, compare, which need to Read historical .3dm files.
         public static SnapshotData CaptureFromFile3dm(string filePath)
         {
@@ -856,14 +855,14 @@ namespace Elephant
                     SnapshotTimeUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                     ObjectCount     = records.Count,
                     Objects         = records,
-                    // pre6.4 hotfix: batch/file-based captures key objects by the
+                    // Batch/file-based captures key objects by the
                     // stable-id user string, else the native object GUID, not via
                     // StableId.GetWithFallback as the live Capture path does. Tag
                     // this snap so cross-snapshot diff can refuse-by-default to
                     // compare it against live-keyed snaps.
                     IdScheme        = "native_guid_fallback",
                 };
-                // pre6.1: doc-level forensic fields (file-backed equivalents)
+                // Doc-level forensic fields (file-backed equivalents)
                 CaptureDocFieldsFromFile3dm(snap, f, filePath);
                 return snap;
             }
@@ -875,7 +874,7 @@ namespace Elephant
             try { snap.Units = file3dm.Settings.ModelUnitSystem.ToString(); } catch { }
             try { snap.ToleranceAbs = file3dm.Settings.ModelAbsoluteTolerance; } catch { }
             try { snap.ToleranceAngleRad = file3dm.Settings.ModelAngleToleranceRadians; } catch { }
-            // pre6.11 docSize: populate from the file we already opened.
+            // docSize: populate from the file we already opened.
             try
             {
                 if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath))
@@ -959,7 +958,7 @@ namespace Elephant
         private static ObjectRecord BuildRecordFromFile3dm(Rhino.FileIO.File3dmObject obj, Rhino.FileIO.File3dm file3dm, double tolerance,
                                                             MetricBudget budget)
         {
-            // pre4.1 hotfix: prefer the stable-id user string; fall back to the
+            // Prefer the stable-id user string; fall back to the
             // native object GUID.
             string id;
             // The stable-id user string wins when present; otherwise the object GUID is used as

@@ -13,15 +13,14 @@ namespace Elephant.Mcp.Tools;
 ///
 /// 1. Same-model diff (default). `elephant_path_b` and `model_b`
 ///    omitted; both timestamps live under the same `.elephant/<safe
-///    model>/` directory. This is the original tool from the first v0.2
-///    slice.
+///    model>/` directory.
 ///
 /// 2. Cross-file diff. Either or both of `elephant_path_b` and
 ///    `model_b` are set, so the timestamps live under different
 ///    directories. The motivating case is saveAs revision chains:
 ///    `hull_v3.3dm` and `hull_v4.3dm` under the same `.elephant/`
 ///    capture two distinct models in the user's mental model, but stable
-///    IDs (sc-185 saveAs carry-forward guarantee) carry across them, so
+///    IDs carry across a saveAs, so
 ///    diffing the latest snapshot of each gives "what changed from v3 to
 ///    v4" identity-stably. Also useful for cross-workspace diffs (a
 ///    student's canonical model vs an instructor's annotated copy).
@@ -322,8 +321,7 @@ public static class Diff
     /// Return the list of field names where the new object differs from
     /// the old. Strings compare case-sensitively; arrays compare
     /// element-wise via raw text comparison (which is fine because the
-    /// plugin emits arrays in a deterministic order — see the parent_ids
-    /// dedup-preserving-first-seen rule in PluginHost.cs).
+    /// plugin emits arrays in a deterministic order).
     /// </summary>
     private static List<string> DiffFields(JsonElement oldObj, JsonElement newObj)
     {

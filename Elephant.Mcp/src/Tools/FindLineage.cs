@@ -9,13 +9,12 @@ namespace Elephant.Mcp.Tools;
 /// the parent_ids chain backward through every sidecar of a model and
 /// builds the surviving-ancestry tree for a stable_id.
 ///
-/// Semantics: parent_ids is populated by the rhino plugin's
-/// ObjectCaptureHelper.PopulateParentIds() at any save where the doc's
-/// object set differs from the last sidecar: boolean of A and B produces
-/// a new object id whose parents are [A, B]. So a single get_lineage call
-/// answered "what was this object made from in the last save" gives the
-/// 1-step answer; this tool walks back across all saves to give the full
-/// transitive ancestry.
+/// Semantics: parent_ids is stamped by the rhino plugin's
+/// LineageTracker when a command replaces objects with new ones:
+/// boolean of A and B produces a new object id whose parents are [A, B].
+/// So one save's parent_ids answer "what was this object made from in
+/// the last save" with the 1-step answer; this tool walks back across
+/// all saves to give the full transitive ancestry.
 ///
 /// Picks the most recent record of the object id across all saves, walks
 /// back parent_ids[], and for each parent recursively pulls its own
@@ -152,10 +151,9 @@ public static class FindLineage
     /// recent observation of that object). The sort order matters: pass
     /// the paths chronological.
     ///
-    /// Prior to v0.7.0 this function parsed sidecars directly via
-    /// JsonDocument + GetProperty. The structured ObjectRecord surface in
-    /// SidecarReader.ReadObjects() now exposes parent_ids natively (v5),
-    /// which removes the parser duplication and keeps the lineage path
+    /// Records come from the structured ObjectRecord surface of
+    /// SidecarReader.ReadObjects(), which exposes parent_ids natively,
+    /// so the lineage path keeps no parser of its own and stays
     /// consistent with the rest of the MCP tools.
     /// </summary>
     internal static Dictionary<string, SidecarReader.ObjectRecord> BuildObjectMapFromSidecars(
@@ -194,15 +192,15 @@ public static class FindLineage
     }
 
     /// <summary>
-    /// v0.8 cross-model overload. Same shape as the
-    /// v0.7 EmitNode but accepts an optional cross-model registry that maps
+    /// Cross-model overload. Same shape as the
+    /// EmitNode above but accepts an optional cross-model registry that maps
     /// each id observed across the walk to the list of model paths it
     /// appeared in. When the registry is non-null and an id appears in 2+
     /// models, the per-node JSON gets an extra field
     /// `"found_in_models":["model_a.3dm","model_b.3dm"]` so the agent can
     /// audit which file(s) carried an object's stable_id through saveAs.
-    /// Single-model walks pass null and emit no extra field (existing
-    /// behavior preserved old JSON contract).
+    /// Single-model walks pass null and emit no extra field (their JSON
+    /// stays as it was).
     /// </summary>
     internal static void EmitNode(StringBuilder sb, string id,
                                   Dictionary<string, SidecarReader.ObjectRecord> allObjects,

@@ -189,7 +189,7 @@ public static class ListUserStringKeys
 
                 // scope=latest fast path. when the model dir has a sibling
                 // _index.json, aggregate over the precomputed key bag
-                // instead of parsing every .json sidecar. dotelephants that
+                // instead of parsing every .json sidecar. .elephant dirs that
                 // haven't been backfilled (legacy or partially-indexed)
                 // fall back to the sidecar scan below — no behavioural
                 // change for them.

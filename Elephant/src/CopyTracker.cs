@@ -17,7 +17,7 @@ namespace Elephant
         private class PendingCopy
         {
             public uint DocSerial;
-            public List<(string ParentId, uint ParentRtSn)> Sources;
+            public List<(string ParentId, uint ParentSerial)> Sources;
         }
 
         private static readonly Dictionary<uint, PendingCopy> _pending =
@@ -37,7 +37,7 @@ namespace Elephant
             foreach (RhinoObject obj in e.Objects)
             {
                 if (obj == null) continue;
-                string pid = obj.Attributes.GetUserString("elephant_stable_id");
+                string pid = obj.Attributes.GetUserString(StableId.UserStringKey);
                 if (string.IsNullOrEmpty(pid)) continue;
                 sources.Add((pid, obj.RuntimeSerialNumber));
             }
@@ -82,7 +82,7 @@ namespace Elephant
             };
             foreach (RhinoObject obj in doc.Objects.GetObjectList(settings))
             {
-                string pid = obj.Attributes.GetUserString("elephant_stable_id");
+                string pid = obj.Attributes.GetUserString(StableId.UserStringKey);
                 if (string.IsNullOrEmpty(pid)) continue;
                 if (!sourceIdSet.Contains(pid)) continue;
                 if (!newByParent.TryGetValue(pid, out List<RhinoObject> bucket))
@@ -94,12 +94,12 @@ namespace Elephant
             foreach (var src in pending.Sources)
             {
                 string parentId = src.ParentId;
-                uint srcSn = src.ParentRtSn;
+                uint srcSerial = src.ParentSerial;
                 if (!newByParent.TryGetValue(parentId, out List<RhinoObject> candidates)) continue;
                 foreach (RhinoObject child in candidates)
                 {
                     // Skip the original (same serial as the source).
-                    if (child.RuntimeSerialNumber == srcSn) continue;
+                    if (child.RuntimeSerialNumber == srcSerial) continue;
 
                     StableId.StampParentLineage(child, parentId);
                     // Fresh stable_id so the child's lineage is independent of its
@@ -107,7 +107,7 @@ namespace Elephant
                     string fresh = Guid.NewGuid().ToString();
                     // After this the copy no longer matches the parent id, so a later copy event
                     // will not stamp it again.
-                    child.Attributes.SetUserString("elephant_stable_id", fresh);
+                    child.Attributes.SetUserString(StableId.UserStringKey, fresh);
                     child.CommitChanges();
                     stamped++;
                 }

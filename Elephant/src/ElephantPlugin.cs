@@ -410,7 +410,7 @@ namespace Elephant
                 // The index path is returned only after a successful write, so the git step never
                 // stages a stale or missing index.
                 return IndexWriter.Write(archiveDir, index, msg => RhinoApp.WriteLine(msg))
-                    ? Path.Combine(archiveDir, "_index.json")
+                    ? Path.Combine(archiveDir, IndexWriter.FileName)
                     : null;
             }
             catch (Exception ex)
@@ -470,7 +470,7 @@ namespace Elephant
 
                 // Paths are given after "--" so only the sidecar and index are committed, even
                 // when other changes are already staged in the repository.
-                if (!string.IsNullOrEmpty(indexPath) && File.Exists(indexPath))
+                if (hasIndex)
                     RunGit(workDir, "commit", "-m", message, "--", sidecarPath, indexPath);
                 else
                     RunGit(workDir, "commit", "-m", message, "--", sidecarPath);
@@ -582,7 +582,7 @@ namespace Elephant
             var byId = new Dictionary<string, List<RhinoObject>>(StringComparer.Ordinal);
             foreach (RhinoObject obj in doc.Objects.GetObjectList(settings))
             {
-                string id = obj.Attributes.GetUserString("elephant_stable_id");
+                string id = obj.Attributes.GetUserString(StableId.UserStringKey);
                 if (string.IsNullOrEmpty(id))
                 {
                     StableId.GetOrCreate(obj);
@@ -611,7 +611,7 @@ namespace Elephant
                     // still points at the id it was duplicated from.
                     StableId.StampParentLineage(duplicate, sharedId);
                     string newId = Guid.NewGuid().ToString();
-                    duplicate.Attributes.SetUserString("elephant_stable_id", newId);
+                    duplicate.Attributes.SetUserString(StableId.UserStringKey, newId);
                     duplicate.CommitChanges();
                     restamped++;
                 }

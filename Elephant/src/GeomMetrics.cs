@@ -97,11 +97,11 @@ namespace Elephant
         private static void ComputeCurveExpensive(Curve curve, MetricBudget budget, ref GeometricMetrics m)
         {
             // Area is only meaningful on closed curves (area of the enclosed region).
-            bool area_applicable = false;
+            bool areaApplicable = false;
             // The planarity check is part of the gate, so a closed but non-planar curve is neither
             // measured nor marked skipped. It reads as "not applicable", not as "deferred".
-            try { area_applicable = curve.IsClosed && curve.IsPlanar(); } catch { }
-            if (!area_applicable) return;
+            try { areaApplicable = curve.IsClosed && curve.IsPlanar(); } catch { }
+            if (!areaApplicable) return;
             // An exhausted budget records the deferral in the profile and marks both area and
             // centroid as skipped. The caller can then tell "out of time" apart from "does not
             // apply".

@@ -69,7 +69,7 @@ namespace Elephant
             if (_commandDepth <= 0 || _deletedIds == null) return;
             // Deleted objects with no stable id are ignored, so a command that deletes only such
             // objects stamps nothing.
-            string? id = e.TheObject.Attributes.GetUserString("elephant_stable_id");
+            string? id = e.TheObject.Attributes.GetUserString(StableId.UserStringKey);
             if (!string.IsNullOrEmpty(id))
                 _deletedIds.Add(id);
         }
@@ -103,7 +103,7 @@ namespace Elephant
             foreach (var child in children)
             {
                 // Skip if this child IS one of the deleted objects (e.g., re-added)
-                string? childId = child.Attributes.GetUserString("elephant_stable_id");
+                string? childId = child.Attributes.GetUserString(StableId.UserStringKey);
                 // Children whose stable id matches a deleted id are treated as the same object
                 // re-added, and they do not get the parent list.
                 if (!string.IsNullOrEmpty(childId) && deletedSet.Contains(childId))

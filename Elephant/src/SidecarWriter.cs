@@ -107,7 +107,7 @@ namespace Elephant
         // Filter name is intentionally exact: leading-underscore prefix was
         // chosen for this reason. Any future helper-JSON file in this
         // directory must follow the same convention (or be added here).
-        if (string.Equals(Path.GetFileName(f), "_index.json", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(Path.GetFileName(f), IndexWriter.FileName, StringComparison.OrdinalIgnoreCase))
           continue;
 
         // Keeps the name that sorts highest by ordinal comparison. Given "a.json" and "b.json",
@@ -863,10 +863,10 @@ namespace Elephant
         s.DocSizeBytes = docSize;
 
       // doc_user_text — string-valued dict, same shape as user_strings.
-      string docUserTraw = ExtractBracedValue(json, "doc_user_text");
+      string docUserTextRaw = ExtractBracedValue(json, "doc_user_text");
       // The literal null is filtered out so ParseUserStrings is only handed a real object body.
-      if (!string.IsNullOrEmpty(docUserTraw) && docUserTraw != "null")
-        s.DocUserText = ParseUserStrings(docUserTraw);
+      if (!string.IsNullOrEmpty(docUserTextRaw) && docUserTextRaw != "null")
+        s.DocUserText = ParseUserStrings(docUserTextRaw);
 
       // Notes + author stamps — plain string header fields.
       s.Notes = ExtractStringValue(json, "doc_notes");

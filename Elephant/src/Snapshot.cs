@@ -102,8 +102,6 @@ namespace Elephant
             var priorById = BuildPriorIndex(prior);
             Phase1BuildPriorIndexTicks = swTotal.ElapsedTicks - t0;
 
-            t0 = swTotal.ElapsedTicks;
-
             var objSettings = new Rhino.DocObjects.ObjectEnumeratorSettings
             {
                 HiddenObjects = true,
@@ -114,16 +112,13 @@ namespace Elephant
                 IncludePhantoms = false
             };
 
-            // Same Stopwatch instance as swTotal, not a new one, so all slice ticks are measured
-            // from one origin.
-            var swSlice = swTotal;
             // Phase 1 produces a lightweight partial snapshot — for each
             // object: id, type, layer, name, bbox, geom hash, user_strings,
             // attrs; metrics gated by hash-equality. Phase 2 computes metrics
             // for the queued changed/new objects. CaptureFromFile3dm path
             // untouched — different geom source.
             var jobs = new List<MetricJob>();
-            long tLoop = swSlice.ElapsedTicks;
+            long tLoop = swTotal.ElapsedTicks;
 
             // Hidden, locked, normal and light objects are enumerated; grips and phantoms are
             // excluded.
@@ -131,14 +126,14 @@ namespace Elephant
             {
                 try
                 {
-                    long tID = swSlice.ElapsedTicks;
+                    long tID = swTotal.ElapsedTicks;
                     string id = StableId.GetWithFallback(obj);
                     ObjectRecord priorRec = null;
                     // With no prior snapshot, or one with no objects, priorById is null and every
                     // object is queued as new (priority 0).
                     if (priorById != null) priorById.TryGetValue(id, out priorRec);
-                    Interlocked.Add(ref Phase1IdLookupTicks, swSlice.ElapsedTicks - tID);
-                    var rec = BuildRecordSkeleton(obj, doc, priorRec, id, swSlice);
+                    Interlocked.Add(ref Phase1IdLookupTicks, swTotal.ElapsedTicks - tID);
+                    var rec = BuildRecordSkeleton(obj, doc, priorRec, id, swTotal);
                     if (rec == null) continue;
 
                     // The record is added before the metric decision. If a later step throws, the
@@ -181,7 +176,7 @@ namespace Elephant
                     RhinoApp.WriteLine($"Elephant: skipped object {obj.Id}: {ex.Message}");
                 }
             }
-            Phase1LoopTicks = swSlice.ElapsedTicks - tLoop;
+            Phase1LoopTicks = swTotal.ElapsedTicks - tLoop;
 
             // SchemaVersion and ElephantVersion come from the constants above. The Tag is consumed
             // here, so each pending tag lands in exactly one snapshot.
@@ -198,11 +193,11 @@ namespace Elephant
             };
 
             // Doc-level forensic fields (mirrors CaptureFromFile3dm)
-            long tDocFields = swSlice.ElapsedTicks;
+            long tDocFields = swTotal.ElapsedTicks;
             // Doc fields are filled on the partial snapshot here. ObjectCount and DocSha256 are
             // filled later, in Phase 3.
             CaptureDocFields(snap, doc, filePath);
-            Phase1DocFieldsTicks = swSlice.ElapsedTicks - tDocFields;
+            Phase1DocFieldsTicks = swTotal.ElapsedTicks - tDocFields;
 
             return new Phase1Result
             {
@@ -604,9 +599,9 @@ namespace Elephant
                 Interlocked.Increment(ref Phase1HashComputed);
             }
 
-            long tUse = swSlice.ElapsedTicks;
+            long tUserStrings = swSlice.ElapsedTicks;
             List<string> parentIds = null;
-            string parentRaw = obj.Attributes.GetUserString("elephant_parent_ids");
+            string parentRaw = obj.Attributes.GetUserString(LineageTracker.ParentKey);
             if (!string.IsNullOrEmpty(parentRaw))
                 parentIds = new List<string>(parentRaw.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
 
@@ -620,14 +615,14 @@ namespace Elephant
                 {
                     // These keys are stored in their own fields, so they are excluded here to
                     // avoid writing them twice.
-                    if (key == StableId.UserStringKey || key == "elephant_parent_ids")
+                    if (key == StableId.UserStringKey || key == LineageTracker.ParentKey)
                         continue;
                     userStrings[key] = ns[key];
                 }
             }
-            Interlocked.Add(ref Phase1UserStringsTicks, swSlice.ElapsedTicks - tUse);
+            Interlocked.Add(ref Phase1UserStringsTicks, swSlice.ElapsedTicks - tUserStrings);
 
-            long tAttrSec = swSlice.ElapsedTicks;
+            long tAttrs = swSlice.ElapsedTicks;
             var rec = new ObjectRecord
             {
                 Id = id,   // reuse id computed by the caller
@@ -642,7 +637,7 @@ namespace Elephant
 
             // Object attrs — per-object material/color/linetype overrides
             CaptureObjectAttrs(rec, obj, doc);
-            Interlocked.Add(ref Phase1AttrTicks, swSlice.ElapsedTicks - tAttrSec);
+            Interlocked.Add(ref Phase1AttrTicks, swSlice.ElapsedTicks - tAttrs);
 
             return rec;
         }
@@ -992,7 +987,7 @@ namespace Elephant
             string hash = GeomHash.Compute(obj.Geometry);
 
             List<string> parentIds = null;
-            string parentRaw = obj.Attributes?.GetUserString("elephant_parent_ids");
+            string parentRaw = obj.Attributes?.GetUserString(LineageTracker.ParentKey);
             if (!string.IsNullOrEmpty(parentRaw))
                 parentIds = new List<string>(parentRaw.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
 
@@ -1002,7 +997,7 @@ namespace Elephant
             {
                 foreach (string key in ns.AllKeys)
                 {
-                    if (key == StableId.UserStringKey || key == "elephant_parent_ids") continue;
+                    if (key == StableId.UserStringKey || key == LineageTracker.ParentKey) continue;
                     userStrings[key] = ns[key];
                 }
             }

@@ -199,9 +199,7 @@ public static class Diff
         // meaningful only when the user knows what they're doing. The
         // user passes ts_a and ts_b deliberately, so we honor that.
 
-        var pathA = crossFile
-            ? SidecarReader.ResolveSafePath(root, elephantPathAResolved, modelAResolved, tsA + ".json")
-            : SidecarReader.ResolveSafePath(root, elephantPath!, model!, tsA + ".json");
+        var pathA = SidecarReader.ResolveSafePath(root, elephantPathAResolved, modelAResolved, tsA + ".json");
         // Side B resolves through the same root-confined helper as side A, so an override path
         // cannot reach outside the root any more than side A can.
         var pathB = SidecarReader.ResolveSafePath(root, elephantPathBResolved, modelBResolved, tsB + ".json");

@@ -192,9 +192,7 @@ public static class FindLineageGlobal
     private static void EmitMatch(StringBuilder sb, string stableId, Match m, int maxDepth,
         Dictionary<string, List<string>> crossModelRegistry)
     {
-        // A one-element array gives a field that can be passed by ref into the recursive walk and
-        // read afterwards.
-        int[] depthReached = new int[1];
+        int depthReached = 0;
         // Each match gets its own visited set, so a node seen in one model's tree is still emitted
         // in the next.
         var visited = new HashSet<string>();
@@ -207,9 +205,9 @@ public static class FindLineageGlobal
         sb.Append(",\"unique_objects\":").Append(m.UniqueObjects.ToString(CultureInfo.InvariantCulture));
         sb.Append(",\"tree\":");
         FindLineage.EmitNode(sb, stableId, m.AllObjects, visited, depth: 0,
-            maxDepth: maxDepth, deepest: ref depthReached[0],
+            maxDepth: maxDepth, deepest: ref depthReached,
             crossModelRegistry: crossModelRegistry);
-        sb.Append(",\"depth_reached\":").Append(depthReached[0].ToString(CultureInfo.InvariantCulture));
+        sb.Append(",\"depth_reached\":").Append(depthReached.ToString(CultureInfo.InvariantCulture));
         sb.Append('}');
     }
 

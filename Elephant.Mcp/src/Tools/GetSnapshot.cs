@@ -68,20 +68,20 @@ public static class GetSnapshot
 
         using (JsonDocument doc = JsonDocument.Parse(argumentsRaw))
         {
-            JsonElement root2 = doc.RootElement;
-            if (root2.TryGetProperty("elephant_path", out var e) && e.ValueKind == JsonValueKind.String)
+            JsonElement arguments = doc.RootElement;
+            if (arguments.TryGetProperty("elephant_path", out var e) && e.ValueKind == JsonValueKind.String)
             {
                 elephantRel = e.GetString();
             }
-            if (root2.TryGetProperty("model", out var m) && m.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("model", out var m) && m.ValueKind == JsonValueKind.String)
             {
                 model = m.GetString();
             }
-            if (root2.TryGetProperty("ts", out var t) && t.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("ts", out var t) && t.ValueKind == JsonValueKind.String)
             {
                 ts = t.GetString();
             }
-            if (root2.TryGetProperty("include_objects", out var io))
+            if (arguments.TryGetProperty("include_objects", out var io))
             {
                 // A non-boolean include_objects is ignored, leaving it false instead of failing.
                 if (io.ValueKind == JsonValueKind.True || io.ValueKind == JsonValueKind.False)
@@ -89,20 +89,20 @@ public static class GetSnapshot
                     includeObjects = io.GetBoolean();
                 }
             }
-            if (root2.TryGetProperty("objects_offset", out var oo) && oo.ValueKind == JsonValueKind.Number)
+            if (arguments.TryGetProperty("objects_offset", out var oo) && oo.ValueKind == JsonValueKind.Number)
             {
                 // Negative values become 0, and 0 means no slicing for both offset and limit.
                 objectsOffset = Math.Max(0, oo.GetInt32());
             }
-            if (root2.TryGetProperty("objects_limit", out var ol) && ol.ValueKind == JsonValueKind.Number)
+            if (arguments.TryGetProperty("objects_limit", out var ol) && ol.ValueKind == JsonValueKind.Number)
             {
                 objectsLimit = Math.Max(0, ol.GetInt32());
             }
-            if (root2.TryGetProperty("objects_filter_layer", out var ofl) && ofl.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("objects_filter_layer", out var ofl) && ofl.ValueKind == JsonValueKind.String)
             {
                 objectsFilterLayer = ofl.GetString();
             }
-            if (root2.TryGetProperty("objects_filter_type", out var oft) && oft.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("objects_filter_type", out var oft) && oft.ValueKind == JsonValueKind.String)
             {
                 objectsFilterType = oft.GetString();
             }

@@ -98,11 +98,11 @@ public static class LayerSummary
         // The whole file is read and parsed into memory; only the output is kept small.
         using (JsonDocument doc = JsonDocument.Parse(File.ReadAllBytes(sidecarPath)))
         {
-            var root2 = doc.RootElement;
+            var sidecarRoot = doc.RootElement;
             // A non-object root or a missing objects array gives total_objects 0 and an empty
             // layers list.
-            if (root2.ValueKind == JsonValueKind.Object
-                && root2.TryGetProperty("objects", out var objs)
+            if (sidecarRoot.ValueKind == JsonValueKind.Object
+                && sidecarRoot.TryGetProperty("objects", out var objs)
                 && objs.ValueKind == JsonValueKind.Array)
             {
                 foreach (var obj in objs.EnumerateArray())

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using Elephant.Mcp.Tools;
 
 namespace Elephant.Mcp.Tools;
 
@@ -91,29 +90,29 @@ public static class ListUserStringKeys
         if (!string.IsNullOrEmpty(argumentsRaw))
         {
             using JsonDocument doc = JsonDocument.Parse(argumentsRaw);
-            JsonElement root_obj = doc.RootElement;
-            if (root_obj.TryGetProperty("scope", out JsonElement scopeEl) && scopeEl.ValueKind == JsonValueKind.String)
+            JsonElement arguments = doc.RootElement;
+            if (arguments.TryGetProperty("scope", out JsonElement scopeEl) && scopeEl.ValueKind == JsonValueKind.String)
             {
                 // A JSON null fails the String ValueKind check and leaves the default, so the
                 // fallback only guards the nullable signature.
                 scope = scopeEl.GetString() ?? "latest";
             }
-            if (root_obj.TryGetProperty("elephant_path", out JsonElement epEl) && epEl.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("elephant_path", out JsonElement epEl) && epEl.ValueKind == JsonValueKind.String)
             {
                 elephantFilter = epEl.GetString();
             }
-            if (root_obj.TryGetProperty("model", out JsonElement modelEl) && modelEl.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("model", out JsonElement modelEl) && modelEl.ValueKind == JsonValueKind.String)
             {
                 modelFilter = modelEl.GetString();
             }
-            if (root_obj.TryGetProperty("max_samples", out JsonElement maxSamplesEl) && maxSamplesEl.ValueKind == JsonValueKind.Number)
+            if (arguments.TryGetProperty("max_samples", out JsonElement maxSamplesEl) && maxSamplesEl.ValueKind == JsonValueKind.Number)
             {
                 // Clamped to 1..25, so 0 or a negative asks for one sample and 100 gives 25.
                 // GetInt32 throws on a fractional number or one outside the int range rather than
                 // clamping it.
                 maxSamples = Math.Clamp(maxSamplesEl.GetInt32(), 1, MaxMaxSamples);
             }
-            if (root_obj.TryGetProperty("limit", out JsonElement limitEl) && limitEl.ValueKind == JsonValueKind.Number)
+            if (arguments.TryGetProperty("limit", out JsonElement limitEl) && limitEl.ValueKind == JsonValueKind.Number)
             {
                 // Same clamp for limit, 1..1000. It is applied separately to user_keys and
                 // internal_keys, so up to twice this many keys can come back.

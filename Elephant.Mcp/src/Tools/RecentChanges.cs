@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using Elephant.Mcp.Tools;
 
 namespace Elephant.Mcp.Tools;
 
@@ -61,20 +60,20 @@ public static class RecentChanges
         if (!string.IsNullOrEmpty(argumentsRaw))
         {
             using JsonDocument doc = JsonDocument.Parse(argumentsRaw);
-            JsonElement root_obj = doc.RootElement;
-            if (root_obj.TryGetProperty("since", out JsonElement sinceEl) && sinceEl.ValueKind == JsonValueKind.String)
+            JsonElement arguments = doc.RootElement;
+            if (arguments.TryGetProperty("since", out JsonElement sinceEl) && sinceEl.ValueKind == JsonValueKind.String)
             {
                 sinceArg = sinceEl.GetString();
             }
-            if (root_obj.TryGetProperty("until", out JsonElement untilEl) && untilEl.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("until", out JsonElement untilEl) && untilEl.ValueKind == JsonValueKind.String)
             {
                 untilArg = untilEl.GetString();
             }
-            if (root_obj.TryGetProperty("since_hours", out JsonElement sinceHoursEl) && sinceHoursEl.ValueKind == JsonValueKind.Number)
+            if (arguments.TryGetProperty("since_hours", out JsonElement sinceHoursEl) && sinceHoursEl.ValueKind == JsonValueKind.Number)
             {
                 sinceHours = sinceHoursEl.GetDouble();
             }
-            if (root_obj.TryGetProperty("limit", out JsonElement limitEl) && limitEl.ValueKind == JsonValueKind.Number)
+            if (arguments.TryGetProperty("limit", out JsonElement limitEl) && limitEl.ValueKind == JsonValueKind.Number)
             {
                 limit = Math.Clamp(limitEl.GetInt32(), 1, MaxLimit);
             }

@@ -94,20 +94,20 @@ public static class SearchUserStrings
 
         using (var doc = JsonDocument.Parse(argumentsRaw))
         {
-            var root2 = doc.RootElement;
-            if (root2.TryGetProperty("key", out var k) && k.ValueKind == JsonValueKind.String)
+            var arguments = doc.RootElement;
+            if (arguments.TryGetProperty("key", out var k) && k.ValueKind == JsonValueKind.String)
                 key = k.GetString();
-            if (root2.TryGetProperty("value", out var v) && v.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("value", out var v) && v.ValueKind == JsonValueKind.String)
                 value = v.GetString();
-            if (root2.TryGetProperty("value_contains", out var vc) && vc.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("value_contains", out var vc) && vc.ValueKind == JsonValueKind.String)
                 valueContains = vc.GetString();
-            if (root2.TryGetProperty("scope", out var s) && s.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("scope", out var s) && s.ValueKind == JsonValueKind.String)
                 scope = s.GetString() ?? "latest";
-            if (root2.TryGetProperty("elephant_path", out var ep) && ep.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("elephant_path", out var ep) && ep.ValueKind == JsonValueKind.String)
                 filterEp = ep.GetString();
-            if (root2.TryGetProperty("model", out var m) && m.ValueKind == JsonValueKind.String)
+            if (arguments.TryGetProperty("model", out var m) && m.ValueKind == JsonValueKind.String)
                 filterModel = m.GetString();
-            if (root2.TryGetProperty("limit", out var l) && l.ValueKind == JsonValueKind.Number)
+            if (arguments.TryGetProperty("limit", out var l) && l.ValueKind == JsonValueKind.Number)
                 limit = Math.Clamp(l.GetInt32(), 1, MaxLimit);
         }
 

@@ -211,7 +211,7 @@ public static class GetSnapshot
         }
 
         // Materialize the filtered objects as raw JSON strings. Keeps the
-        // pass simple (no JsonObject party required) and lets us slice via
+        // pass simple (no JsonObject required) and lets us slice via
         // index -- offset/limit on a List<string> is O(1) per element.
         var filtered = new List<string>();
         if (rootEl.TryGetProperty("objects", out var objsEl) && objsEl.ValueKind == JsonValueKind.Array)
